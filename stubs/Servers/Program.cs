@@ -1,0 +1,8 @@
+namespace Servers;
+
+internal static class Program
+{
+    private static void Main(string[] args)
+    {
+    }
+}
