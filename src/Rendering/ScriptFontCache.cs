@@ -97,7 +97,7 @@ public sealed class ScriptFontCache
                 // SpriteFont takes a single texture
                 throw new InvalidOperationException($"{result.Pages.Count} atlas pages, SpriteFont takes exactly one");
             KernSmith.Atlas.AtlasPage page = result.Pages[0];
-            var texture = new Texture2D(_device, page.Width, page.Height, mipMap: false, SurfaceFormat.Color);
+            var texture = new Texture2D(_device, page.Width, page.Height, mipmap: false, SurfaceFormat.Color);
             // The generator supplies premultiplied pixels, matching the default premultiplied
             // blending of SpriteBatch.
             texture.SetData(page.GetPremultipliedRgbaPixelData());
