@@ -7,10 +7,10 @@ namespace GClient.Scenes;
 // The pane between connecting screens: shows a status line, optionally with
 // Retry / Sign-out actions. Session keeps owning the reconnect decision:
 // RequestRetry reconnects from here; RequestSignOut returns to the login screen.
-public sealed class ConnectingScene(SceneContext ctx, string status, bool showActions) : Scene(ctx)
+public sealed class ConnectingScene(SceneContext ctx, string status, bool canRetry = false) : Scene(ctx)
 {
     private readonly string _status = status;
-    private readonly bool _showActions = showActions;
+    private readonly bool _showActions = canRetry;
     private StatusScreen _screen = null!;
 
     public override void Enter()

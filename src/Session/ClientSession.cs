@@ -380,10 +380,10 @@ public sealed class ClientSession
     {
         try
         {
-            await _network.ConnectAsync(host, port, pins);
+            await _network.ConnectAsync(host, port, pins, Account, _token);
             // LOGIN_RESPONSE arrives through OnLoginCompleted on the main thread.
         }
-        catch (ProtocolVersionMismatchException ex)
+        catch (ProtocolVersionMismatchException ex) when (IsLoginEndpoint(host, port))
         {
             _runOnMainThread(() =>
             {
@@ -411,8 +411,8 @@ public sealed class ClientSession
             {
                 if (attempt != _attempt)
                     return;
-                // This catch can also see a ProtocolVersionMismatchException and word it for a
-                // game server; the exception type decides the message shown.
+                // A game server's ProtocolVersionMismatchException comes here, past the Login
+                // Server's catch above, and is worded for a game server.
                 OnConnectFailed(ex is ProtocolVersionMismatchException mismatch
                     ? (mismatch.RemoteVersion > SupportedProtocolVersion
                         ? "That server runs a newer version — update your client to join it."
