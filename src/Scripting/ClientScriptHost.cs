@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.ClearScript;
 using Microsoft.ClearScript.JavaScript;
 using Microsoft.Xna.Framework.Input;
-using GClient.Scripting.Assets;
 using GClient.UI;
 using GScripting;
 using GShared.Networking.Packets;
