@@ -195,7 +195,7 @@ public sealed class GameScene : Scene
         _onWeaponReady = (name, js, flags) =>
         {
             // Only weapons without flags are run as scripts.
-            if (flags != WeaponFlags.NONE) return;
+            if (flags != WeaponFlags.None) return;
             // A script that throws while loading is logged and skipped, so one bad weapon does not
             // stop the others or the event dispatch.
             try { _weapons?.LoadWeapon(name, js); }
@@ -204,7 +204,7 @@ public sealed class GameScene : Scene
         _onWeaponRemoved = (name, flags) =>
         {
             // Flagged weapons were never run.
-            if (flags != WeaponFlags.NONE) return;
+            if (flags != WeaponFlags.None) return;
             _weapons?.ForgetWeaponClassState(name);
             if (_weapons?.UnloadScript(name) == true)
                 Console.WriteLine($"[weapon] '{name}' unloaded.");

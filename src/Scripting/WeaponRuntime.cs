@@ -1621,7 +1621,7 @@ public sealed class WeaponRuntime : ClientScriptHost
                 writer.WriteString("key", op.Key);
                 // Deletes carry no json. Set and merge ops embed the record raw, which is why the
                 // JS side may receive an already-parsed object.
-                if (op.Kind != CollectionOpKind.Delete)
+                if (op.Kind != CollectionOpKind.Remove)
                 {
                     writer.WritePropertyName("json");
                     writer.WriteRawValue(op.Json);
