@@ -1,0 +1,62 @@
+// Starts and stops every stand-in of this process: auth, lister, social, update, the Login Server and
+// one game server. Tests start them in-process through this class; Program starts it for a person.
+namespace Servers;
+
+/// <summary>Ports of the stand-ins; the defaults are the client's default settings.</summary>
+public sealed record StandInPorts(int Auth = 4000, int Lister = 4001, int Social = 4002, int Update = 4003,
+    int Login = 14901, int Game = 14902);
+
+public sealed class StandIns : IAsyncDisposable
+{
+    /// <summary>The data folder copied next to the program at build.</summary>
+    public static string DefaultDataDir => Path.Join(AppContext.BaseDirectory, "data");
+
+    private readonly List<IDisposable> _hosts = [];
+
+    public StandInPorts Ports { get; }
+    public Auth Auth { get; } = new();
+
+    private StandIns(StandInPorts ports) => Ports = ports;
+
+    public static StandIns Start(string dataDir, StandInPorts? ports = null)
+    {
+        var s = new StandIns(ports ?? new StandInPorts());
+        try
+        {
+            var p = s.Ports;
+            s._hosts.Add(new HttpHost(p.Auth, s.Auth.Handle));
+            s._hosts.Add(new HttpHost(p.Lister, new Lister(() =>
+                [new { name = "Game Server", ip = "127.0.0.1", port = p.Game, players = 0 }]).Handle));
+            s._hosts.Add(new HttpHost(p.Social, new Social(s.Auth).Handle));
+            s._hosts.Add(new HttpHost(p.Update, new Update(Path.Join(dataDir, "update")).Handle));
+        }
+        catch
+        {
+            s.Stop();
+            throw;
+        }
+        return s;
+    }
+
+    /// <summary>Runs one console line, `send <login|game> <PacketName> <json>`; returns what to print.</summary>
+    public string Command(string line)
+    {
+        var parts = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+        if (parts is not ["send", "login" or "game", _, _])
+            return "usage: send <login|game> <PacketName> <json>";
+        return "the Login Server and game server are not running yet";
+    }
+
+    private void Stop()
+    {
+        foreach (var h in _hosts)
+            h.Dispose();
+        _hosts.Clear();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        Stop();
+        return ValueTask.CompletedTask;
+    }
+}
