@@ -4,7 +4,6 @@ using System.Text.Json;
 using GClient.Animations;
 using GClient.Audio;
 using GClient.Scripting;
-using GShared.Config;
 using GShared.Networking.Packets;
 using GShared.Players;
 using Microsoft.Xna.Framework;

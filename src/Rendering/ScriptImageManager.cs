@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using GShared.Config;
 using GScripting;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

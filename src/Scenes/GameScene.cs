@@ -850,7 +850,7 @@ public sealed class GameScene : Scene
                 _level = level;
                 _gmap = null;
                 _currentLevelName = levelName;
-                _players.SetGmap(null);
+                _players.SetLevel(level.Data);
                 _players.OnLevelEntered();
                 if (spawn is { } at) _players.SetLocalPosition(at.X, at.Y);
                 // A level that reports a PartOf name announces itself by that name rather than its
