@@ -32,9 +32,9 @@ public sealed class ServerIdentity
     /// </summary>
     public static ServerIdentity LoadOrCreate(string keyPath)
     {
-        var key = ECDsa.Create();
         if (File.Exists(keyPath))
         {
+            var key = ECDsa.Create();
             key.ImportFromPem(File.ReadAllText(keyPath));
             return new ServerIdentity(key);
         }
