@@ -1,0 +1,68 @@
+using GClient.Levels;
+using GClient.Rendering;
+using GShared.Levels;
+using Microsoft.Xna.Framework;
+
+namespace GClient.Tests;
+
+public sealed class WorldTests
+{
+    /// <summary>An open level of the given size, with solid tiles (tile id 1) at the given spots.</summary>
+    private static LevelData OpenLevel(int width, int height, params (int X, int Y)[] walls)
+    {
+        var data = new LevelData("test.lvl", width, height);
+        data.AddLayer(0);
+        data.TileTypes[1] = LevelData.Solid;
+        foreach (var (x, y) in walls) data.SetTile(0, x, y, 1);
+        return data;
+    }
+
+    [Fact]
+    public void GmapWindowIsClippedAtTheMapEdgeAndUnloadedMembersBlock()
+    {
+        var map = new GmapData(3, 3, [.. Enumerable.Range(0, 9).Select(i => $"m{i}.lvl")]);
+        var gmap = new GmapContext("w.gmap", map, 8, 8, "tiles.png", 1);
+
+        Assert.Equal([(0, 0), (1, 0), (0, 1), (1, 1)], gmap.WindowCells((0, 0)));
+        Assert.Equal(9, gmap.WindowCells((1, 1)).Count());
+        Assert.Equal([(1, 1), (2, 1), (1, 2), (2, 2)], gmap.WindowCells((2, 2)));
+        Assert.Equal((-1, 2), gmap.CellAt(-0.5f, 16f));
+
+        // Only the first member is in: its right edge blocks, the walls of the next one count once it is.
+        gmap.Loaded[(0, 0)] = new Level(OpenLevel(8, 8));
+        Assert.False(gmap.RectBlocked(6, 1, 2, 1));
+        Assert.True(gmap.RectBlocked(6.5f, 1, 2, 1));
+        gmap.Loaded[(1, 0)] = new Level(OpenLevel(8, 8, (1, 1)));
+        Assert.False(gmap.RectBlocked(6.5f, 1, 2, 1));
+        Assert.True(gmap.RectBlocked(7.5f, 1, 2, 1));
+        Assert.Equal(LevelData.Solid, gmap.TileType(9.5f, 1.5f));
+        Assert.Equal(-1, gmap.TileType(1, 9));
+        Assert.Equal(1, gmap.GetTile(0, 9, 1));
+        Assert.Equal(-1, gmap.GetTile(1, 9, 1));
+    }
+
+    [Fact]
+    public void LightIsBlockedBehindASolidTile()
+    {
+        var lighting = new LightingSystem();
+        LightingSystem.LightSource light = new(new Vector2(5.5f, 5.5f), Vector3.One, 1f, 6f, LightShape.Circle, 0f, MathF.Tau, 0);
+        lighting.SetAmbient(0, 0, 0);
+        lighting.Update(null!, new Rectangle(0, 0, 320, 160), (x, y) => x == 7 && y == 5, [light]);
+
+        Assert.NotEqual(Color.Black, lighting.LightAt(3, 5));
+        Assert.NotEqual(Color.Black, lighting.LightAt(7, 5));
+        Assert.Equal(Color.Black, lighting.LightAt(9, 5));
+        Assert.NotEqual(Color.Black, lighting.LightAt(9, 7));
+        Assert.Equal(Color.Black, lighting.LightAt(12, 5));
+
+        // A cone lights only its arc: pointing up, the tiles below stay dark.
+        lighting.Update(null!, new Rectangle(0, 0, 320, 160), (_, _) => false,
+            [light with { Shape = LightShape.Cone, DirRadians = MathF.PI / 2, ArcRadians = MathF.PI / 2 }]);
+        Assert.NotEqual(Color.Black, lighting.LightAt(5, 3));
+        Assert.Equal(Color.Black, lighting.LightAt(5, 7));
+
+        lighting.ResetAmbient();
+        lighting.Update(null!, new Rectangle(0, 0, 320, 160), (_, _) => false, [light]);
+        Assert.Equal(Color.White, lighting.LightAt(12, 5));
+    }
+}
