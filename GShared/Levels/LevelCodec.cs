@@ -134,7 +134,7 @@ public static class LevelCodec
                     default: throw new FormatException($"unknown command '{f[0]}'");
                 }
             }
-            catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentOutOfRangeException)
+            catch (Exception e) when (e is FormatException or OverflowException or IndexOutOfRangeException or ArgumentOutOfRangeException)
             {
                 throw new InvalidDataException($"{name} line {n + 1}: {e.Message}");
             }

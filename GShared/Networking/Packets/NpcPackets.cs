@@ -1,3 +1,4 @@
+using GShared.Npcs;
 using GShared.Players;
 
 namespace GShared.Networking.Packets;
@@ -73,6 +74,8 @@ public sealed class NpcMovePacket : IPacket
     public float ToX { get; set; }
     public float ToY { get; set; }
     public float Duration { get; set; }
+    public NpcMoveOptions Options { get; set; }
+    public NpcMoveMode Mode { get; set; }
 }
 
 public sealed class NpcMoveStopPacket : IPacket
