@@ -46,6 +46,26 @@ public sealed class LevelStore
         _send(new GmapRequestPacket { Name = gmapName });
     }
 
+    /// <summary>
+    /// Asks the server for a level. A cached copy is never used without the server: its hash goes
+    /// with the request, and the server answers up-to-date (the cached copy is delivered) or with
+    /// fresh data. Callbacks get null when the level cannot be had.
+    /// </summary>
+    public void Request(string levelName, Action<LevelData?, string?> onReady)
+    {
+        // Like gmaps, a request in flight for the same name only gains another waiter.
+        if (_pending.TryGetValue(levelName, out var inFlight))
+        {
+            inFlight.Callbacks.Add(onReady);
+            return;
+        }
+        PruneExpired();
+        var pending = new PendingRequest { Cached = _cache.GetValueOrDefault(levelName) };
+        pending.Callbacks.Add(onReady);
+        _pending[levelName] = pending;
+        _send(new LevelRequestPacket { Name = levelName, CachedHash = pending.Cached?.Hash ?? [] });
+    }
+
     /// <summary>Handles the level/gmap transfer packets; returns false for packets this store doesn't own.</summary>
     public bool HandlePacket(IPacket packet)
     {
