@@ -205,17 +205,17 @@ public sealed class LoginScreen
     /// action button.</summary>
     public void SetUpdate(
         string? text,
-        bool buttonVisible = false,
-        bool buttonEnabled = true,
-        string buttonText = "Update now")
+        bool showDownload = false,
+        bool enableDownload = true,
+        string downloadLabel = "Update now")
     {
         _updateLabel.IsVisible = text is not null;
         _updateLabel.Text = text ?? "";
         // The button shows only along with the label, so a null text hides both whatever
-        // buttonVisible says.
-        _updateButton.IsVisible = text is not null && buttonVisible;
-        _updateButton.IsEnabled = buttonEnabled;
-        _updateButton.Text = buttonText;
+        // showDownload says.
+        _updateButton.IsVisible = text is not null && showDownload;
+        _updateButton.IsEnabled = enableDownload;
+        _updateButton.Text = downloadLabel;
     }
 
     public void SetRememberMe(bool remember) => _rememberMe.IsChecked = remember;
