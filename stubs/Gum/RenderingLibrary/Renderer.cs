@@ -1,6 +1,6 @@
 // Stand-in for the Gum UI library: the renderer side. Layers are lists of top-level visuals drawn by
-// SystemManagers.Draw with MonoGame's SpriteBatch (premultiplied AlphaBlend, point sampling, scissor
-// clipping for ClipsChildren).
+// SystemManagers.Draw with MonoGame's SpriteBatch (premultiplied AlphaBlend, point sampling but
+// linear for scaled text, scissor clipping for ClipsChildren).
 using Gum.Wireframe;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -30,6 +30,7 @@ public class Renderer
     private SpriteBatch? _batch;
     private Texture2D? _pixel, _panel, _bordered;
     private Rectangle _clip;
+    private SamplerState _sampler = SamplerState.PointClamp;
 
     public Layer MainLayer { get; } = new();
 
@@ -54,7 +55,17 @@ public class Renderer
     private void Begin()
     {
         Device!.ScissorRectangle = _clip;
-        _batch!.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, Scissor);
+        _batch!.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, _sampler, null, Scissor);
+    }
+
+    /// <summary>Point sampling keeps art sharp; text drawn scaled is smoothed instead.</summary>
+    private void Use(SamplerState sampler)
+    {
+        if (sampler == _sampler)
+            return;
+        _batch!.End();
+        _sampler = sampler;
+        Begin();
     }
 
     /// <summary>Narrows the scissor to <paramref name="b"/>; returns the clip to restore.</summary>
@@ -87,13 +98,18 @@ public class Renderer
 
     internal void Image(Texture2D texture, Bounds d, Rectangle src, Color c)
     {
-        if (src.Width > 0 && src.Height > 0 && d.W > 0 && d.H > 0)
-            _batch!.Draw(texture, new Vector2(d.X, d.Y), src, c, 0f, Vector2.Zero,
-                new Vector2(d.W / src.Width, d.H / src.Height), SpriteEffects.None, 0f);
+        if (src.Width <= 0 || src.Height <= 0 || d.W <= 0 || d.H <= 0)
+            return;
+        Use(SamplerState.PointClamp);
+        _batch!.Draw(texture, new Vector2(d.X, d.Y), src, c, 0f, Vector2.Zero,
+            new Vector2(d.W / src.Width, d.H / src.Height), SpriteEffects.None, 0f);
     }
 
-    internal void String(SpriteFont font, string text, float x, float y, Color c, float scale) =>
+    internal void String(SpriteFont font, string text, float x, float y, Color c, float scale)
+    {
+        Use(scale == 1f ? SamplerState.PointClamp : SamplerState.LinearClamp);
         _batch!.DrawString(font, text, new Vector2(MathF.Round(x), MathF.Round(y)), c, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+    }
 
     private Texture2D Pixel => _pixel ??= Make(1, (_, _) => Color.White);
 
