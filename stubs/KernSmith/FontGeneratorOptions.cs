@@ -27,6 +27,12 @@ public sealed class CharacterSet
     // Printable ASCII, space to tilde.
     public static CharacterSet Ascii { get; } = new() { CodePoints = Enumerable.Range(32, 95).ToArray() };
 
+    // What Gum text bakes: ASCII, Latin-1 and the punctuation the client's own strings use (– — ‘ ’ “ ” • …).
+    internal static CharacterSet UiText { get; } = new()
+    {
+        CodePoints = [.. Enumerable.Range(32, 95), .. Enumerable.Range(160, 96), 0x2013, 0x2014, 0x2018, 0x2019, 0x201C, 0x201D, 0x2022, 0x2026],
+    };
+
     internal int[] CodePoints { get; private init; } = [];
 }
 

@@ -52,7 +52,7 @@ public sealed class KernSmithFontCreator(GraphicsDevice device) : IInMemoryFontC
                 // ScriptFontCache's mapping: the size in points at 96 dpi is the em, and the
                 // generator takes the line height.
                 Size = fontSize * 96f / 72f * lineHeightPerEm,
-                Characters = CharacterSet.Ascii,
+                Characters = CharacterSet.UiText,
                 Bold = syntheticBold,
                 Italic = syntheticItalic,
                 Padding = new Padding(0),
