@@ -10,7 +10,8 @@ internal static class Program
         await using var standIns = StandIns.Start(dataDir);
         var p = standIns.Ports;
         Console.WriteLine($"Stand-ins on 127.0.0.1 from {dataDir}: auth {p.Auth}, lister {p.Lister}, social {p.Social}/ws, "
-            + $"update {p.Update}, Login Server {p.Login}, game server {p.Game}. Ctrl+C stops.");
+            + $"update {p.Update}, Login Server {p.Login} (key {standIns.Login.Identity.Fingerprint}), game server {p.Game}. "
+            + "Type `send <login|game> <PacketName> <json>`; Ctrl+C stops.");
         var stop = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
         _ = Task.Run(() =>

@@ -1,5 +1,8 @@
 // Starts and stops every stand-in of this process: auth, lister, social, update, the Login Server and
 // one game server. Tests start them in-process through this class; Program starts it for a person.
+using System.Text.Json;
+using GShared.Networking;
+
 namespace Servers;
 
 /// <summary>Ports of the stand-ins; the defaults are the client's default settings.</summary>
@@ -15,6 +18,8 @@ public sealed class StandIns : IAsyncDisposable
 
     public StandInPorts Ports { get; }
     public Auth Auth { get; } = new();
+    public GameServer Login { get; private set; } = null!;
+    public GameServer Game { get; private set; } = null!;
 
     private StandIns(StandInPorts ports) => Ports = ports;
 
@@ -25,8 +30,10 @@ public sealed class StandIns : IAsyncDisposable
         {
             var p = s.Ports;
             s._hosts.Add(new HttpHost(p.Auth, s.Auth.Handle));
+            s._hosts.Add(s.Login = new GameServer(Path.Join(dataDir, "login"), p.Login, s.Auth, true, "Login Server"));
+            s._hosts.Add(s.Game = new GameServer(Path.Join(dataDir, "game"), p.Game, s.Auth, false, "Game Server"));
             s._hosts.Add(new HttpHost(p.Lister, new Lister(() =>
-                [new { name = "Game Server", ip = "127.0.0.1", port = p.Game, players = 0 }]).Handle));
+                [new { name = s.Game.Name, ip = "127.0.0.1", port = p.Game, players = s.Game.PlayerCount }]).Handle));
             s._hosts.Add(new HttpHost(p.Social, new Social(s.Auth).Handle));
             s._hosts.Add(new HttpHost(p.Update, new Update(Path.Join(dataDir, "update")).Handle));
         }
@@ -42,9 +49,17 @@ public sealed class StandIns : IAsyncDisposable
     public string Command(string line)
     {
         var parts = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
-        if (parts is not ["send", "login" or "game", _, _])
+        if (parts is not ["send", "login" or "game", var name, var json])
             return "usage: send <login|game> <PacketName> <json>";
-        return "the Login Server and game server are not running yet";
+        var type = PacketRegistry.Types.FirstOrDefault(t =>
+            t.Name.Equals(name, StringComparison.OrdinalIgnoreCase) || t.Name.Equals(name + "Packet", StringComparison.OrdinalIgnoreCase));
+        if (type is null)
+            return $"no packet named '{name}'";
+        IPacket packet;
+        try { packet = (IPacket?)JsonSerializer.Deserialize(json, type, GameServer.Json) ?? throw new JsonException("null"); }
+        catch (JsonException e) { return $"bad {type.Name}: {e.Message}"; }
+        var server = parts[1] == "login" ? Login : Game;
+        return $"sent {type.Name} to {server.Broadcast(packet)} client(s) of the {server.Name}";
     }
 
     private void Stop()
