@@ -12,6 +12,7 @@ internal sealed class HttpHost : IDisposable
     public HttpHost(int port, Func<HttpListenerContext, Task> handle)
     {
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add($"http://localhost:{port}/");
         _listener.Start();
         _ = Loop(handle);
     }
