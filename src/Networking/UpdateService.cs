@@ -44,7 +44,7 @@ public sealed class UpdateService
     {
         _baseUrl = baseUrl.TrimEnd('/');
         Enabled = enabled;
-        // The timeout covers a whole download too, so it is generous.
+        // The timeout covers a whole download, so it is generous; the check has its own.
         _http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
     }
 
@@ -55,11 +55,14 @@ public sealed class UpdateService
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default)
     {
         var result = new UpdateCheckResult(false, false, null);
+        // The login screen waits on the check, so it gets a short timeout of its own.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(TimeSpan.FromSeconds(10));
         try
         {
             var manifest = await _http.GetFromJsonAsync<UpdateManifest>(
                 $"{_baseUrl}/api/manifest?rid={Uri.EscapeDataString(Rid)}&version={Uri.EscapeDataString(CurrentVersion)}",
-                JsonSerializerOptions.Web, ct);
+                JsonSerializerOptions.Web, timeout.Token);
             if (manifest is not null
                 && Version.TryParse(manifest.Version, out var offered)
                 && offered > Version.Parse(CurrentVersion))
