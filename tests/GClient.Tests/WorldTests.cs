@@ -1,4 +1,7 @@
+using GClient.Animations;
+using GClient.Audio;
 using GClient.Levels;
+using GClient.Players;
 using GClient.Rendering;
 using GShared.Levels;
 using Microsoft.Xna.Framework;
@@ -64,5 +67,35 @@ public sealed class WorldTests
         lighting.ResetAmbient();
         lighting.Update(null!, new Rectangle(0, 0, 320, 160), (_, _) => false, [light]);
         Assert.Equal(Color.White, lighting.LightAt(12, 5));
+    }
+
+    [Fact]
+    public void AnimationStepsFramesByTheirWaitsLoopsAndSetsBack()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Join(dir, "walk.gani"), "sprite 1 body 0 0 32 32\nloop\nframe 0.25\nall 1 0 0\nframe 0.5\nall 1 0 0\n");
+        File.WriteAllText(Path.Join(dir, "hit.gani"), "setbackto idle\nframe 0.25\nsound hit.wav\nframe 0.25\n");
+        var gans = new GanManager((name, _, done) => done(File.Exists(Path.Join(dir, name)) ? Path.Join(dir, name) : null));
+        var sounds = new List<string>();
+        var player = new Player(isLocal: false, Vector2.Zero);
+        player.Animation.ResolveAni = name => name == "idle" ? "sit" : name;
+        void Step(float seconds) => player.Update(seconds, gans, new SoundManager((name, _) => sounds.Add(name)));
+
+        player.Animation.SetAni("walk");
+        Step(0f);
+        Assert.Equal(0, player.Animation.Frame);
+        Step(0.25f);
+        Assert.Equal(1, player.Animation.Frame);
+        Step(0.375f);
+        Assert.Equal(1, player.Animation.Frame);
+        Step(0.125f);
+        Assert.Equal(0, player.Animation.Frame);
+
+        player.Animation.SetAni("hit");
+        Step(0.25f);
+        Assert.Equal(["hit.wav"], sounds);
+        Assert.Equal("hit", player.Ani);
+        Step(0.25f);
+        Assert.Equal("sit", player.Ani);
     }
 }
