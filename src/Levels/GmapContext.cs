@@ -48,12 +48,14 @@ public sealed class GmapContext
     public (int ColC, int RowC) CellAt(float x, float y)
         => ((int)MathF.Floor(x / SegW), (int)MathF.Floor(y / SegH));
 
-    /// <summary>The map's cells within the window radius of a center.</summary>
+    /// <summary>The map's member cells within the window radius of a center; empty cells have
+    /// no member to load and are left out.</summary>
     public IEnumerable<(int ColC, int RowC)> WindowCells((int ColC, int RowC) center)
     {
         for (int row = Math.Max(0, center.RowC - WindowRadius); row <= Math.Min(Map.Height - 1, center.RowC + WindowRadius); row++)
             for (int col = Math.Max(0, center.ColC - WindowRadius); col <= Math.Min(Map.Width - 1, center.ColC + WindowRadius); col++)
-                yield return (col, row);
+                if (Map.NameAt(col, row).Length > 0)
+                    yield return (col, row);
     }
 
     public Vector2 OriginTiles(int col, int row) => new(col * SegW, row * SegH);

@@ -23,12 +23,13 @@ public sealed class WorldTests
     [Fact]
     public void GmapWindowIsClippedAtTheMapEdgeAndUnloadedMembersBlock()
     {
-        var map = new GmapData(3, 3, [.. Enumerable.Range(0, 9).Select(i => $"m{i}.lvl")]);
+        // The bottom-right cell is empty.
+        var map = new GmapData(3, 3, [.. Enumerable.Range(0, 9).Select(i => i < 8 ? $"m{i}.lvl" : "")]);
         var gmap = new GmapContext("w.gmap", map, 8, 8, "tiles.png", 1);
 
         Assert.Equal([(0, 0), (1, 0), (0, 1), (1, 1)], gmap.WindowCells((0, 0)));
-        Assert.Equal(9, gmap.WindowCells((1, 1)).Count());
-        Assert.Equal([(1, 1), (2, 1), (1, 2), (2, 2)], gmap.WindowCells((2, 2)));
+        Assert.Equal(8, gmap.WindowCells((1, 1)).Count());
+        Assert.Equal([(1, 1), (2, 1), (1, 2)], gmap.WindowCells((2, 2)));
         Assert.Equal((-1, 2), gmap.CellAt(-0.5f, 16f));
 
         // Only the first member is in: its right edge blocks, the walls of the next one count once it is.
