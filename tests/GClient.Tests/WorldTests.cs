@@ -1,9 +1,12 @@
 using GClient.Animations;
 using GClient.Audio;
 using GClient.Levels;
+using GClient.Networking;
+using GClient.Npcs;
 using GClient.Players;
 using GClient.Rendering;
 using GShared.Levels;
+using GShared.Networking.Packets;
 using Microsoft.Xna.Framework;
 
 namespace GClient.Tests;
@@ -98,5 +101,43 @@ public sealed class WorldTests
         Assert.Equal("hit", player.Ani);
         Step(0.25f);
         Assert.Equal("sit", player.Ani);
+    }
+
+    [Fact]
+    public void PlayerIsStoppedByASolidTileAndAtAnUnloadedMember()
+    {
+        var players = new PlayerManager(new NetworkClient(Directory.CreateTempSubdirectory().FullName),
+            new GanManager((_, _, done) => done(null)), new SoundManager((_, done) => done(null)));
+        players.SetLevel(OpenLevel(16, 16, (5, 3)));
+        players.SetLocalPosition(1, 2);
+        players.MoveLocalTo(2.5f, 2);
+        Assert.Equal(new Vector2(2.5f, 2), players.Local.Position);
+        players.MoveLocalTo(3.5f, 2);
+        Assert.Equal(new Vector2(2.5f, 2), players.Local.Position);
+
+        var gmap = new GmapContext("w.gmap", new GmapData(2, 1, ["a.lvl", "b.lvl"]), 8, 8, "tiles.png", 1);
+        gmap.Loaded[(0, 0)] = new Level(OpenLevel(8, 8));
+        players.SetGmap(gmap);
+        players.MoveLocalTo(6f, 2);
+        players.MoveLocalTo(6.5f, 2);
+        Assert.Equal(new Vector2(6f, 2), players.Local.Position);
+        gmap.Loaded[(1, 0)] = new Level(OpenLevel(8, 8));
+        players.MoveLocalTo(9f, 2);
+        Assert.Equal(new Vector2(9f, 2), players.Local.Position);
+    }
+
+    [Fact]
+    public void NpcFollowsAddMoveAndStop()
+    {
+        // An NPC with no script or classes never reaches the runtime.
+        var npcs = new NpcClientManager(new GanManager((_, _, done) => done(null)), new SoundManager((_, done) => done(null)),
+            null!, name => name == "a.lvl" ? new Vector2(8, 0) : null, (_, _, _, _) => false);
+        npcs.HandleAdd(new NpcAddPacket { NpcId = 1, LevelName = "a.lvl", X = 2, Y = 3 }, null!);
+        npcs.HandleMove(new NpcMovePacket { NpcId = 1, ToX = 6, ToY = 3, Duration = 1 });
+        npcs.Update(0.5f);
+        Assert.Equal(4.0, npcs.ReadProp(1, "x"));
+        npcs.HandleMoveStop(new NpcMoveStopPacket { NpcId = 1, X = 5, Y = 1 });
+        npcs.Update(0.5f);
+        Assert.Equal((5.0, 1.0), ((double)npcs.ReadProp(1, "x"), (double)npcs.ReadProp(1, "y")));
     }
 }
