@@ -26,7 +26,8 @@ public sealed class SessionTests : IAsyncLifetime
     static SessionTests()
     {
         // The session saves settings.json: into a folder of the tests' own, not the user's.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("gclient-config-").FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
+            Directory.CreateDirectory(Path.Join(Path.GetTempPath(), "gclient-session-config")).FullName);
         Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "dummy");
         Game = new Game1();
     }
@@ -74,6 +75,7 @@ public sealed class SessionTests : IAsyncLifetime
         _session.Shutdown();
         _network.Dispose();
         await _servers.DisposeAsync();
+        Directory.Delete(_cache, recursive: true);
     }
 
     private static int FreePort()
