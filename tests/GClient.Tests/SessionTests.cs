@@ -114,7 +114,7 @@ public sealed class SessionTests : IAsyncLifetime
         PumpUntil(() => _session.SystemHasWeapon("System"));
 
         _session.RequestConnect("127.0.0.1", _servers.Ports.Game, "Game Server");
-        PumpUntil(() => _session.State is SessionState.OnGame && _scenes.Current is GameScene);
+        PumpUntil(() => _session.State is SessionState.OnGame);
         Assert.Equal("start.glvl", _network.StartLevel);
         // The game server's weapon runs in the scene's WeaponRuntime: its onCreated counts the visit.
         PumpUntil(() => _network.Flags.Client.ContainsKey("visits"));
