@@ -1,3 +1,4 @@
+using GShared.Players;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -152,13 +153,12 @@ public sealed class LightingSystem : IDisposable
         spriteBatch.Begin(samplerState: SamplerState.PointClamp, transformMatrix: worldTransform);
     }
 
-    /// <summary>Parses 'r,g,b' with 0-255 parts.</summary>
+    /// <summary>Parses 'r,g,b' with 0-255 parts, as player colors are.</summary>
     public static bool TryParseRgb(string? text, out byte r, out byte g, out byte b)
     {
-        r = g = b = 0;
-        string[] parts = (text ?? "").Split(',');
-        return parts.Length == 3 && byte.TryParse(parts[0].Trim(), out r)
-            && byte.TryParse(parts[1].Trim(), out g) && byte.TryParse(parts[2].Trim(), out b);
+        bool ok = PlayerColors.TryParseColor(text, out Rgb color);
+        (r, g, b) = (color.R, color.G, color.B);
+        return ok;
     }
 
     /// <summary>Parses a shape name (circle, diamond, square, cone, ring; any case).</summary>
