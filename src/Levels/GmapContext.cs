@@ -62,14 +62,10 @@ public sealed class GmapContext
 
     public Vector2 OriginPx(int col, int row) => OriginTiles(col, row) * TileSize;
 
-    /// <summary>The cell and member-local position of a global position; false off the map.</summary>
+    /// <summary>The cell and member-local position of a global position; false off the map or on
+    /// an empty cell, which is never loaded.</summary>
     public bool TryResolve(float x, float y, out int col, out int row, out float localX, out float localY)
-    {
-        (col, row) = CellAt(x, y);
-        localX = x - col * SegW;
-        localY = y - row * SegH;
-        return col >= 0 && row >= 0 && col < Map.Width && row < Map.Height;
-    }
+        => Map.TryToLocal(x, y, SegW, SegH, out _, out col, out row, out localX, out localY);
 
     /// <summary>Whether a global rectangle hits a wall: each member it overlaps is asked for its
     /// part; leaving the map or touching an unloaded member blocks.</summary>
