@@ -17,7 +17,7 @@ public sealed class Auth
     private readonly ConcurrentDictionary<string, (string Account, DateTimeOffset Expires)> _tokens = new();
 
     /// <summary>How long a token issued by /api/login stays valid.</summary>
-    public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromHours(24);
+    private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(24);
 
     /// <summary>The account a token was issued to, or null when the token is unknown or expired.</summary>
     public string? AccountFor(string token)
