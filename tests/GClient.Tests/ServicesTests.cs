@@ -10,6 +10,8 @@ using Servers;
 namespace GClient.Tests;
 
 /// <summary>The client services against the stand-ins, started in-process on free loopback ports.</summary>
+// The stand-ins make their identity keys in the shared data folder on first start: one at a time.
+[Collection("StandIns")]
 public sealed class ServicesTests : IAsyncLifetime
 {
     private readonly string _data = Directory.CreateTempSubdirectory("gclient-services-").FullName;

@@ -19,6 +19,7 @@ namespace GClient.Tests;
 /// the GraphicsDevice, which a Game1 that never runs (SDL's dummy video driver, no window) lacks, and
 /// the other scenes do nothing there.
 /// </summary>
+[Collection("StandIns")]
 public sealed class SessionTests : IAsyncLifetime
 {
     private static readonly Game1 Game;
