@@ -1,6 +1,6 @@
 // Game server stand-in: client script of the guide NPC on start.glvl.
 export function onCreated() {
-    this.dir = 'down';
+    this.dir = 2;   // down: an NPC's dir is the number 0-3
 }
 
 export function onPlayerEnters(p) {

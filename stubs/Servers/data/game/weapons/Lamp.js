@@ -1,17 +1,26 @@
 // Game server stand-in: a game weapon. Keys: L toggles the lamp light; chat /items fetches and
 // queries the items collection, /ping triggers the server.
 let lit = false;
+let greeted = false;
 
 export function onCreated() {
     client.visits = (client.visits ?? 0) + 1;
     echo('Lamp: visit ' + client.visits + ', gold ' + clientr.gold + '. ' + serverr.motd);
-    player.chat = 'Press L for light';
     collection('news').on('reset', () => echo('news: ' + collection('news').keys().length + ' item(s)'));
     const label = findimg(1);
     label.text = 'Lamp: press L';
     label.screen = true;
     label.x = 8;
-    label.y = 8;
+    label.y = 108;
+}
+
+// Said once the player stands on a level: onCreated can run before the join places the player,
+// and that placement counts as a move, which clears the bubble.
+export function onUpdate() {
+    if (greeted || !player.level)
+        return;
+    greeted = true;
+    player.chat = 'Press L for light';
 }
 
 export function onKeyPressed(key) {

@@ -18,11 +18,12 @@ function build() {
     if (win)
         win.destroy();
     win = new GuiWindowCtrl('SystemWindow');
+    // Children are placed from the window's top-left: the first row starts below the 28 px title bar.
     Object.assign(win, { x: 20, y: 20, width: 340, height: 230, canmove: true });
     if (!session.onLoginServer) {
         win.height = 80;
         win.text = session.server ? session.server.name : 'Game server';
-        control(new GuiButtonCtrl('SystemBack'), { x: 10, y: 10, width: 200, height: 30, text: 'Back to the Login Server' })
+        control(new GuiButtonCtrl('SystemBack'), { x: 10, y: 38, width: 240, height: 30, text: 'Back to the Login Server' })
             .onAction = () => servers.returnToLogin();
         return;
     }
@@ -32,7 +33,7 @@ function build() {
     servers.list().then(list => {
         status.text = list.length + ' server(s); ' + friendsLine();
         list.forEach((entry, i) => control(new GuiButtonCtrl('SystemJoin' + i),
-            { x: 10, y: 10 + i * 35, width: 320, height: 30, text: 'Join ' + entry.name + ' (' + entry.players + ' playing)' })
+            { x: 10, y: 38 + i * 35, width: 320, height: 30, text: 'Join ' + entry.name + ' (' + entry.players + ' playing)' })
             .onAction = () => servers.connect(entry));
     }).catch(e => { status.text = 'No server list: ' + e.message; });
     const name = control(new GuiTextEditCtrl('SystemFriend'), { x: 10, y: 180, width: 200, height: 28, placeholder: 'account' });
