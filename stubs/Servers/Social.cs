@@ -88,13 +88,9 @@ internal sealed class Social(Auth auth)
                 await Send(me, new { type = "friendError", account = name, reason = "You can't add yourself." });
                 break;
             case "friendAdd":
-                object info;
                 lock (_gate)
-                {
                     FriendsOf(me.Account).Add(name);
-                    info = Info(name);
-                }
-                await Send(me, info);
+                await SendInfo(me, name);
                 break;
             case "friendRemove":
                 bool removed;
@@ -138,20 +134,34 @@ internal sealed class Social(Auth auth)
     private async Task Notify(string account)
     {
         List<Conn> watchers;
-        object info;
         lock (_gate)
-        {
             watchers = [.. _online.Values.Where(c => _friends.TryGetValue(c.Account, out var f) && f.Contains(account))];
-            info = Info(account);
-        }
         foreach (var c in watchers)
-            await Send(c, info);
+            await SendInfo(c, account);
+    }
+
+    /// <summary>
+    /// Sends a friend entry read at the moment it goes out, in the connection's send order, so the last
+    /// entry a client gets is never older than the last change.
+    /// </summary>
+    private async Task SendInfo(Conn c, string account)
+    {
+        await c.SendLock.WaitAsync();
+        byte[] bytes;
+        lock (_gate)
+            bytes = JsonSerializer.SerializeToUtf8Bytes(Info(account));
+        await SendLocked(c, bytes);
     }
 
     private static async Task Send(Conn c, object msg)
     {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(msg);
         await c.SendLock.WaitAsync();
+        await SendLocked(c, JsonSerializer.SerializeToUtf8Bytes(msg));
+    }
+
+    /// <summary>Sends with the connection's send lock held, and releases it.</summary>
+    private static async Task SendLocked(Conn c, byte[] bytes)
+    {
         try { await c.Ws.SendAsync(bytes, WebSocketMessageType.Text, true, default); }
         catch (WebSocketException) { }
         catch (ObjectDisposedException) { }

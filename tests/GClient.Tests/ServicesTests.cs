@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using GClient.Networking;
 using Servers;
@@ -23,7 +21,7 @@ public sealed class ServicesTests : IAsyncLifetime
         // The server folders are the stand-ins' own; the update folder is written by the test.
         foreach (var server in new[] { "login", "game" })
             Directory.CreateSymbolicLink(Path.Join(_data, server), Path.Join(StandIns.DefaultDataDir, server));
-        _servers = StandIns.Start(_data, new StandInPorts(FreePort(), FreePort(), FreePort(), FreePort(), FreePort(), FreePort()));
+        _servers = StandIns.Start(_data, new StandInPorts(Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort()));
         return Task.CompletedTask;
     }
 
@@ -31,13 +29,6 @@ public sealed class ServicesTests : IAsyncLifetime
     {
         await _servers.DisposeAsync();
         Directory.Delete(_data, recursive: true);
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     private string Url(int port) => $"http://127.0.0.1:{port}";
@@ -50,7 +41,7 @@ public sealed class ServicesTests : IAsyncLifetime
         var game = Assert.Single(result.Servers!);
         Assert.Equal(("127.0.0.1", _servers.Ports.Game), (game.Ip, game.Port));
 
-        var down = await new ServerListService(Url(FreePort())).GetServersAsync();
+        var down = await new ServerListService(Url(Loopback.FreePort())).GetServersAsync();
         Assert.False(down.Success);
         Assert.Contains("unreachable", down.Error);
     }

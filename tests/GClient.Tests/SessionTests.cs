@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using GClient.Networking;
@@ -34,7 +32,7 @@ public sealed class SessionTests : IAsyncLifetime
     }
 
     private readonly StandIns _servers = StandIns.Start(StandIns.DefaultDataDir,
-        new StandInPorts(FreePort(), FreePort(), FreePort(), FreePort(), FreePort(), FreePort()));
+        new StandInPorts(Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort(), Loopback.FreePort()));
     private readonly string _cache = Directory.CreateTempSubdirectory("gclient-session-").FullName;
     private readonly ConcurrentQueue<Action> _mainThread = new();
     private readonly ClientSettings _settings;
@@ -77,13 +75,6 @@ public sealed class SessionTests : IAsyncLifetime
         _network.Dispose();
         await _servers.DisposeAsync();
         Directory.Delete(_cache, recursive: true);
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     /// <summary>Runs frames until the condition holds (10 s at most).</summary>
