@@ -164,7 +164,7 @@ public abstract class ScriptHost : IDisposable
     /// <summary>Surrounds a class's onCreated for one joiner; nothing by default.</summary>
     protected virtual IDisposable BeginClassCreatedScope(string joinerKey) => NoScope.Instance;
 
-    public void Dispose() => Engine.Dispose();
+    public virtual void Dispose() => Engine.Dispose();
 
     private sealed class NoScope : IDisposable
     {

@@ -106,7 +106,23 @@ public sealed class WeaponRuntime : ClientScriptHost
         _classStore = store;
         store.ClassReady   += OnClassReady;
         store.ClassChanged += OnClassChanged;
-        store.ClassRemoved += name => _pendingJoins.Remove(name);
+        store.ClassRemoved += OnClassRemoved;
+    }
+
+    private void OnClassRemoved(string name) => _pendingJoins.Remove(name);
+
+    /// <summary>
+    /// The class store outlives the runtime, so its events are left before the engine goes.
+    /// </summary>
+    public override void Dispose()
+    {
+        if (_classStore is not null)
+        {
+            _classStore.ClassReady -= OnClassReady;
+            _classStore.ClassChanged -= OnClassChanged;
+            _classStore.ClassRemoved -= OnClassRemoved;
+        }
+        base.Dispose();
     }
 
     protected override ClassResolution ResolveClassModule(

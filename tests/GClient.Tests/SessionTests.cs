@@ -121,6 +121,14 @@ public sealed class SessionTests : IAsyncLifetime
         _servers.Game.Dispose();
         PumpUntil(() => _session.State is SessionState.OnLogin);
         Assert.IsType<LoginServerScene>(_scenes.Current);
+
+        // The class store outlives the visit's runtime: a class arriving later reaches whoever
+        // listens now, not the disposed engine.
+        string? ready = null;
+        _network.Classes.ClassReady += (name, _) => ready = name;
+        const string cls = "export function onCreated() {}";
+        _servers.Login.Broadcast(new ClassScriptPacket { Name = "later", Js = cls, Hash = SHA256.HashData(Encoding.UTF8.GetBytes(cls)) });
+        PumpUntil(() => ready is not null);
     }
 
     [Fact]
