@@ -15,7 +15,7 @@ public sealed class ClientSettings
     /// Settings and the asset cache both live under this per-user folder, so they survive
     /// reinstalls next to the executable.
     /// </summary>
-    public static readonly string DataDir = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GClient");
+    public static readonly string DataDir = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GClient");
     private static readonly string FilePath = Path.Join(DataDir, "settings.json");
     private static readonly string ReleasePath = Path.Join(AppContext.BaseDirectory, "release.json");
 

@@ -67,7 +67,8 @@ public sealed class LoginScene : Scene
                     return;
                 }
 
-                _screen.SetBusy(false, _initialStatus);
+                _screen.SetBusy(false);
+                _screen.SetStatus(_initialStatus);
                 ApplyCheck(result);
             });
         });

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using GClient.Networking;
@@ -6,6 +7,7 @@ using GClient.Scenes;
 using GClient.Session;
 using GClient.UI;
 using GShared.Networking.Packets;
+using Gum.Forms.Controls;
 using Microsoft.Xna.Framework;
 using Servers;
 
@@ -95,6 +97,59 @@ public sealed class SessionTests : IAsyncLifetime
     {
         _session.Begin("ann@example.org", "ann", token, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds(), false);
         PumpUntil(() => _session.State is not SessionState.ConnectingLogin);
+    }
+
+    /// <summary>Signs in, joins the game server and waits until its start level is entered.</summary>
+    private GameScene JoinGame()
+    {
+        SignIn(_token);
+        _session.RequestConnect("127.0.0.1", _servers.Ports.Game, "Game Server");
+        PumpUntil(() => _session.GamePlayer?.Level == "start.glvl");
+        return (GameScene)_scenes.Current!;
+    }
+
+    private static object Private(object owner, string name) =>
+        owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    private static object? CallPrivate(GameScene scene, string name, params object[] args) =>
+        typeof(GameScene).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(scene, args);
+
+    [V8Fact]
+    public void InGameATilePaintChangesTheLevelAndSteppingOnALinkSendsATouch()
+    {
+        var scene = JoinGame();
+        Assert.Equal(1.0, CallPrivate(scene, "GetTile", 0, 8, 8));
+        _servers.Game.Broadcast(new PaintTilePacket { LevelName = "start.glvl", X = 8, Y = 8, TileId = 3 });
+        PumpUntil(() => (double)CallPrivate(scene, "GetTile", 0, 8, 8)! == 3);
+
+        // GameScene.Update runs the link check each frame, but it draws through the GraphicsDevice,
+        // so the check is run alone: on the east link, the touch brings the server's warp.
+        _servers.Game.Broadcast(new PlayerWarpPacket { Level = "start.glvl", X = 29, Y = 14 });
+        PumpUntil(() => _session.GamePlayer!.X == 29);
+        CallPrivate(scene, "CheckLinkTouch");
+        PumpUntil(() => _session.GamePlayer!.Level == "second.glvl");
+    }
+
+    [V8Fact]
+    public void ChatBarSetCommandsChangeTheLocalPlayerAndABadColourIsSwallowed()
+    {
+        var bar = (ChatBar)Private(JoinGame(), "_chatBar");
+        void Say(string text)
+        {
+            ((TextBox)Private(bar, "_box")).Text = text;
+            bar.Submit();
+        }
+        Say("setnick Ann the Brave");
+        Say("sethead head2.png");
+        Say("sethead nodot");
+        Say("setcolor 1 10,20,30");
+        Say("setcolor 1 red");
+        Say("setcolor 9 1,2,3");
+
+        var me = _session.GamePlayer!;
+        Assert.Equal(("Ann the Brave", "head2.png", "10,20,30"), (me.Nick, me.Head, me.Colors.Format(1)));
+        Assert.Equal("Ann the Brave", _settings.Nickname);
+        Assert.Equal("setcolor 9 1,2,3", me.Chat);
     }
 
     [V8Fact]
