@@ -23,7 +23,7 @@ namespace GClient.Tests;
 /// </summary>
 public sealed class InGameTests : IDisposable
 {
-    private readonly LevelData _level = new("test.lvl", 16, 16);
+    private readonly LevelData _level = WorldTests.OpenLevel(16, 16, (6, 2));
     private readonly List<IPacket> _sent = [];
     private readonly List<(string Name, string Json)> _clientFlags = [];
     private readonly List<Vector2> _wallProbes = [];
@@ -36,9 +36,6 @@ public sealed class InGameTests : IDisposable
 
     public InGameTests()
     {
-        _level.AddLayer(0);
-        _level.TileTypes[1] = LevelData.Solid;
-        _level.SetTile(0, 6, 2, 1);
         var gans = new GanManager((_, _, done) => done(null));
         var sounds = new SoundManager((_, done) => done(null));
         _players = new PlayerManager(new NetworkClient(Directory.CreateTempSubdirectory().FullName), gans, sounds);

@@ -14,7 +14,7 @@ namespace GClient.Tests;
 public sealed class WorldTests
 {
     /// <summary>An open level of the given size, with solid tiles (tile id 1) at the given spots.</summary>
-    private static LevelData OpenLevel(int width, int height, params (int X, int Y)[] walls)
+    internal static LevelData OpenLevel(int width, int height, params (int X, int Y)[] walls)
     {
         var data = new LevelData("test.lvl", width, height);
         data.AddLayer(0);
