@@ -99,7 +99,7 @@ public class Game1 : Game
             ("Bold Italic", "OpenSans-BoldItalic.ttf"),
         })
         {
-            try { KernSmithFontCreator.RegisterFont("opensans", "Content/Fonts/" + file, style); }
+            try { KernSmithFontCreator.RegisterFont("opensans", Path.Join(AppContext.BaseDirectory, "Content", "Fonts", file), style); }
             catch (Exception e) { Console.WriteLine($"[content] font '{file}' failed to register: {e.Message}"); }
         }
 

@@ -131,13 +131,12 @@ public sealed class CollectionCache
         return activated;
     }
 
-    /// <summary>A server fetch result (full or patch from our versions) → applied as a snapshot.</summary>
+    /// <summary>A server fetch result (full or patch from our versions) → applied over the mirror's records.</summary>
     public void ApplyFetchResult(CollectionFetchResultPacket result)
     {
         var mirror = MirrorFor(result.Collection, result.Scope);
-        // An inactive mirror's records are stale or absent, so the result is taken as a full set;
-        // an active one receives the result as a patch over its current records.
-        if (!mirror.Active) mirror.Records.Clear();   // full result of an uncached entry
+        // The result is a patch over the mirror's records: a mirror restored from disk holds the
+        // version it announced, and a new one holds none, so the result is its full set.
         mirror.Active = true;
         mirror.CacheMode = true;   // fetched from the server ⇒ cached (full entry or patch-over)
         mirror.Version = result.Version;

@@ -324,7 +324,8 @@ public sealed class NpcClientManager
                     {
                         // Each move segment must be a four-element array of target x, target y,
                         // duration and option bits; malformed entries are skipped individually.
-                        if (segment.ValueKind != System.Text.Json.JsonValueKind.Array || segment.GetArrayLength() != 4) continue;
+                        if (segment.ValueKind != System.Text.Json.JsonValueKind.Array || segment.GetArrayLength() != 4
+                            || segment.EnumerateArray().Any(e => e.ValueKind != System.Text.Json.JsonValueKind.Number)) continue;
                         float tx = (float)segment[0].GetDouble();
                         float ty = (float)segment[1].GetDouble();
                         if (!float.IsFinite(tx) || !float.IsFinite(ty)) continue;
@@ -359,7 +360,8 @@ public sealed class NpcClientManager
                 // character cannot be undone through this path.
                 case "showCharacter": if (p.Value.ValueKind == System.Text.Json.JsonValueKind.True) npc.EnableCharacter(); break;
                 case "shape":
-                    if (p.Value.ValueKind != System.Text.Json.JsonValueKind.Array || p.Value.GetArrayLength() != 4) break;
+                    if (p.Value.ValueKind != System.Text.Json.JsonValueKind.Array || p.Value.GetArrayLength() != 4
+                        || p.Value.EnumerateArray().Any(e => e.ValueKind != System.Text.Json.JsonValueKind.Number)) break;
                     npc.HasShape = true;
                     npc.ShapeX = (float)p.Value[0].GetDouble(); npc.ShapeY = (float)p.Value[1].GetDouble();
                     // Negative shape sizes are clamped to zero, while x and y offsets may be any

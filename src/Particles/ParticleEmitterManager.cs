@@ -215,6 +215,9 @@ public sealed class ParticleEmitterManager
                 e.NextEmitAt += System.MathF.Max(MinDelay, Rand(e.DelayMin, e.DelayMax));
             }
         }
+        // While emission is off the ticker keeps up with the clock, so switching it on fires one
+        // burst and not every interval missed meanwhile.
+        else e.NextEmitAt = System.MathF.Max(e.NextEmitAt, e.Age);
         foreach (Modifier m in e.Modifiers)
             if (m.Scope != ModScope.Local) EvaluateEmitterClockModifier(e, m, dt);
         UpdateParticles(e, origin, dt, viewRect);

@@ -200,6 +200,7 @@ public sealed partial class PlayerManager : IDisposable
         Local.DetachOverlays();
         foreach (Player p in _remotes.Values)
             p.DetachOverlays();
+        _pixel?.Dispose();
     }
 
     /// <summary>Bounds and collision for a single level.</summary>

@@ -19,7 +19,7 @@ public sealed class ScriptFontCache
     public const int MaxSizePx = 256;
 
     // A point is 1/72 inch and screens are 96dpi, so a requested pixel size is
-    // scaled by this to get the size the generator is asked for.
+    // divided by this to get the size in points the generator is asked for.
     private readonly GraphicsDevice _device;
     private const float PixelsPerPoint = 96f / 72f;
 
@@ -38,8 +38,9 @@ public sealed class ScriptFontCache
         // -400 and the em 2048, the result is 2200/2048, about 1.07.
         _lineHeightPerEm[ttfPath] = (float)(fontInfo.Ascender - fontInfo.Descender) / fontInfo.UnitsPerEm;
         // Family names are kept lower-case, so lookups in Get ignore case. Registering the same
-        // family and style again replaces the path.
+        // family and style again replaces the path, and the family's fonts are baked anew.
         _faces[(family.ToLowerInvariant(), bold, italic)] = ttfPath;
+        foreach (var key in _fonts.Keys.Where(k => k.family == family.ToLowerInvariant()).ToList()) _fonts.Remove(key);
     }
 
     public SpriteFont? Get(string family, bool bold, bool italic, int sizePx)
@@ -80,7 +81,7 @@ public sealed class ScriptFontCache
         {
             var opts = new KernSmith.FontGeneratorOptions
             {
-                Size = sizePx * PixelsPerPoint * _lineHeightPerEm[ttfPath],
+                Size = sizePx / PixelsPerPoint * _lineHeightPerEm[ttfPath],
                 Characters = KernSmith.CharacterSet.Ascii,
                 Bold = syntheticBold,
                 Italic = syntheticItalic,

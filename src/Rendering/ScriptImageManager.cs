@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using GScripting;
@@ -162,8 +163,8 @@ public sealed class ScriptImageManager
         if (rect.Length == 0) return null;
         string[] parts = rect.Split(',');
         if (parts.Length != 4 ||
-            !float.TryParse(parts[0], out float left) || !float.TryParse(parts[1], out float top) ||
-            !float.TryParse(parts[2], out float width) || !float.TryParse(parts[3], out float height))
+            !float.TryParse(parts[0], CultureInfo.InvariantCulture, out float left) || !float.TryParse(parts[1], CultureInfo.InvariantCulture, out float top) ||
+            !float.TryParse(parts[2], CultureInfo.InvariantCulture, out float width) || !float.TryParse(parts[3], CultureInfo.InvariantCulture, out float height))
             throw new FormatException($"imagerect must be 'left,top,width,height', got '{rect}'");
         return new Rectangle((int)left, (int)top, (int)width, (int)height);
     }
@@ -211,7 +212,7 @@ public sealed class ScriptImageManager
     private static Vector2 ParseOffset(string offset)
     {
         string[] parts = offset.Split(',');
-        if (parts.Length != 2 || !float.TryParse(parts[0], out float x) || !float.TryParse(parts[1], out float y))
+        if (parts.Length != 2 || !float.TryParse(parts[0], CultureInfo.InvariantCulture, out float x) || !float.TryParse(parts[1], CultureInfo.InvariantCulture, out float y))
             throw new FormatException($"shadowoffset must be 'x,y' px, got '{offset}'");
         return new Vector2(x, y);
     }

@@ -465,6 +465,9 @@ public sealed class GameScene : Scene
         // Players are disposed last, after the runtime that held the local-player adapter.
         _players.Dispose();
         _level = null;
+        // Level and gmap loads still in flight find their token or window gone and drop out.
+        _enterSeq++;
+        _gmap = null;
     }
 
     public override void Update(GameTime gameTime)

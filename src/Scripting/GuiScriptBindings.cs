@@ -158,7 +158,7 @@ internal static class GuiScriptBindings
                 function currentColors() {
                     const pending = state.pending.actor;
                     if (pending && pending.colors) return pending.colors.slice();
-                    if (pending !== null && state.flushed && !state.destroyed) {
+                    if (pending !== null && !pending?.reset && state.flushed && !state.destroyed) {
                         const value = host.get(state.name, 'actor.colors');
                         if (value !== null) return String(value).split(';');
                     }
@@ -171,12 +171,12 @@ internal static class GuiScriptBindings
                         const pending = state.pending.actor;
                         if (pending === null) return undefined;
                         if (pending && prop in pending) return pending[prop];
-                        if (state.flushed && !state.destroyed) {
+                        if (!pending?.reset && state.flushed && !state.destroyed) {
                             const value = host.get(state.name, 'actor.' + prop);
                             if (value !== null) return value;
                         }
-                        // Not created yet (or not flushed): the defaults a
-                        // write would start from.
+                        // Not created yet (or not flushed, or reset by a
+                        // whole new actor): the defaults a write would start from.
                         if (prop === 'ani') return 'idle';
                         if (prop === 'dir') return 'down';
                         if (prop === 'x' || prop === 'y') return 0;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Gum.DataTypes.Variables;
@@ -279,10 +280,10 @@ public sealed partial class GuiManager
     {
         left = top = width = height = 0;
         var parts = rect.Split(',');
-        // Exactly four numbers; parsing follows the current culture's number format.
+        // Exactly four numbers, with a dot for decimals whatever the culture.
         if (parts.Length != 4
-            || !float.TryParse(parts[0], out var l) || !float.TryParse(parts[1], out var t)
-            || !float.TryParse(parts[2], out var w) || !float.TryParse(parts[3], out var h))
+            || !float.TryParse(parts[0], CultureInfo.InvariantCulture, out var l) || !float.TryParse(parts[1], CultureInfo.InvariantCulture, out var t)
+            || !float.TryParse(parts[2], CultureInfo.InvariantCulture, out var w) || !float.TryParse(parts[3], CultureInfo.InvariantCulture, out var h))
             return false;
         // Example: "1.9,2,30.5,40" yields 1, 2, 30, 40.
         left = (int)l; top = (int)t; width = (int)w; height = (int)h;

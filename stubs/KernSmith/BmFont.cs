@@ -1,7 +1,7 @@
 // Stand-in for KernSmith: reads a TrueType face's metrics and bakes the face into a bitmap font of
 // one atlas page in the BMFont layout, rasterized with StbTrueTypeSharp. The options' Size is the
-// line height in pixels from ascender to descender (hhea metrics), so the em comes out at
-// Size * UnitsPerEm / (Ascender - Descender).
+// line height in points from ascender to descender (hhea metrics), drawn at 96 dpi, so the em comes
+// out at Size * 96 / 72 * UnitsPerEm / (Ascender - Descender) pixels.
 using KernSmith.Atlas;
 using KernSmith.Font.Models;
 using KernSmith.Output;
@@ -27,10 +27,10 @@ public static unsafe class BmFont
         using StbTrueType.stbtt_fontinfo font = Load(ttfPath);
         int ascent, descent, lineGap;
         StbTrueType.stbtt_GetFontVMetrics(font, &ascent, &descent, &lineGap);
-        float scale = options.Size / (ascent - descent);
+        float scale = options.Size * 96f / 72f / (ascent - descent);
         int baseline = (int)MathF.Round(ascent * scale);
-        // Synthetic bold widens strokes by about a 24th of the size, synthetic italic slants by 12 degrees.
-        int bolden = options.Bold ? Math.Max(1, (int)MathF.Round(options.Size / 24f)) : 0;
+        // Synthetic bold widens strokes by about a 24th of the pixel size, synthetic italic slants by 12 degrees.
+        int bolden = options.Bold ? Math.Max(1, (int)MathF.Round(options.Size * 96f / 72f / 24f)) : 0;
         float slant = options.Italic ? MathF.Tan(12f * MathF.PI / 180f) : 0f;
 
         var glyphs = new List<Glyph>();

@@ -3,7 +3,7 @@ namespace KernSmith;
 
 public sealed class FontGeneratorOptions
 {
-    // The line height in pixels, ascender to descender.
+    // The line height in points at 96 dpi, ascender to descender.
     public float Size { get; init; }
     public CharacterSet Characters { get; init; } = CharacterSet.Ascii;
     // Synthetic styles, drawn from the face given: bold widens strokes, italic slants them.

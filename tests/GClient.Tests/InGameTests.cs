@@ -12,6 +12,7 @@ using GClient.UI;
 using GShared.Levels;
 using GShared.Networking;
 using GShared.Networking.Packets;
+using GShared.Players;
 using Microsoft.Xna.Framework;
 
 namespace GClient.Tests;
@@ -29,6 +30,7 @@ public sealed class InGameTests : IDisposable
     private readonly List<Vector2> _wallProbes = [];
     private readonly FlagCache _flags = new();
     private readonly ScriptImageManager _images = new((_, done) => done(null));
+    private readonly GuiManager _gui = new();
     private readonly PlayerManager _players;
     private readonly WeaponRuntime _weapons;
     private readonly NpcClientManager _npcs;
@@ -46,7 +48,7 @@ public sealed class InGameTests : IDisposable
             return _level.RectBlocked((float)x, (float)y, (float)w, (float)h);
         }
         _weapons = new WeaponRuntime(_players, new WeaponRuntime.LocalPlayerAdapter(_players, () => _level.Name),
-            new GuiManager(), _images, new Camera(), _sent.Add, () => { }, (layer, x, y) => _level.GetTile(layer, x, y),
+            _gui, _images, new Camera(), _sent.Add, () => { }, (layer, x, y) => _level.GetTile(layer, x, y),
             OnWall, (x, y) => _level.TileType((float)x, (float)y), (_, _, _) => null!, (_, _, _) => null!,
             _flags.JsonFor, (name, json) => _clientFlags.Add((name, json)), _ => true, () => [], (_, _) => "{}", _sent.Add);
         _npcs = new NpcClientManager(gans, sounds, _weapons, name => name == _level.Name ? Vector2.Zero : null, OnWall);
@@ -116,5 +118,27 @@ public sealed class InGameTests : IDisposable
         Assert.Equal((3.0, "hi ann"), ((double)_npcs.ReadProp(1, "x"), _npcs.ReadProp(1, "chat")));
         _npcs.Update(0.5f);
         Assert.Equal((4.0, "done"), ((double)_npcs.ReadProp(1, "x"), _npcs.ReadProp(1, "chat")));
+    }
+
+    [V8Fact]
+    public void ImageActorAssignedAnewReadsItsDefaultsNotThePreviousActor()
+    {
+        _weapons.LoadWeapon("Doll", """
+            let pic;
+            export function onKeyPressed(key) {
+                if (key === 'A') {
+                    pic = new GuiImageCtrl('Pic');
+                    pic.actor = { colors: ['1,1,1', '2,2,2', '3,3,3', '4,4,4', '5,5,5'], dir: 'left' };
+                    return;
+                }
+                pic.actor = { ani: 'walk' };
+                pic.actor.colors[1] = '9,9,9';
+                client.seen = [pic.actor.colors[0], pic.actor.colors[1], pic.actor.dir];
+            }
+            """);
+        _weapons.TriggerEvent("onKeyPressed", "A");
+        _weapons.TriggerEvent("onKeyPressed", "B");
+
+        Assert.Equal([("seen", $"[\"{PlayerColors.Default.ToStrings()[0]}\",\"9,9,9\",\"down\"]")], _clientFlags);
     }
 }

@@ -204,5 +204,9 @@ public sealed class NetworkingTests : IDisposable
         Assert.Empty(cache.ActiveMirrors);
         Assert.Contains(("scores", "global", 4ul), cache.CachedAnnouncements.Select(a => (a.Name, a.Scope, a.Version)));
         Assert.Equal("""{"a":{"n":9,"m":2},"c":[1]}""", cache.RecordsJsonFor("scores", "global"));
+        // The server patches a restored mirror from the version it announced.
+        cache.ApplyFetchResult(new CollectionFetchResultPacket
+            { Ok = true, Collection = "scores", Scope = "global", Version = 5, Records = new() { ["d"] = "2" } });
+        Assert.Equal("""{"a":{"n":9,"m":2},"c":[1],"d":2}""", cache.RecordsJsonFor("scores", "global"));
     }
 }

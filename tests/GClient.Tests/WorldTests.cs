@@ -3,6 +3,7 @@ using GClient.Audio;
 using GClient.Levels;
 using GClient.Networking;
 using GClient.Npcs;
+using GClient.Particles;
 using GClient.Players;
 using GClient.Rendering;
 using GShared.Levels;
@@ -139,5 +140,17 @@ public sealed class WorldTests
         npcs.HandleMoveStop(new NpcMoveStopPacket { NpcId = 1, X = 5, Y = 1 });
         npcs.Update(0.5f);
         Assert.Equal((5.0, 1.0), ((double)npcs.ReadProp(1, "x"), (double)npcs.ReadProp(1, "y")));
+    }
+
+    [Fact]
+    public void EmitterSwitchedOnLateFiresOneBurstNotTheMissedOnes()
+    {
+        var particles = new ParticleEmitterManager(new ScriptImageManager((_, done) => done(null)), (_, done) => done(""));
+        particles.Set("img", 1, "", System.Text.Json.JsonDocument.Parse("""{"emitautomatically":false}""").RootElement);
+        particles.Update(5f, new Rectangle(0, 0, 640, 480));
+        particles.Set("img", 1, "", System.Text.Json.JsonDocument.Parse("""{"emitautomatically":true}""").RootElement);
+        particles.Update(0.1f, new Rectangle(0, 0, 640, 480));
+
+        Assert.Equal(1.0, particles.Read("img", 1, "", "emittedparticles"));
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for KernSmith's font creator for Gum: Gum text asks it for a font by family, size and
-// style, and it bakes one with BmFont.Generate on first use, at the size ScriptFontCache bakes
-// script text, so both draw a given size alike. A style the family has no face for is
+// Stand-in for KernSmith's font creator for Gum: Gum text asks it for a font by family, size in
+// points and style, and it bakes one with BmFont.Generate on first use. A style the family has no face for is
 // synthesized from its nearest face; an unknown family takes the first one registered.
 using KernSmith.Atlas;
 using KernSmith.Font.Models;
@@ -19,11 +18,9 @@ public sealed class KernSmithFontCreator(GraphicsDevice device) : IInMemoryFontC
     private readonly Dictionary<(string family, int size, bool bold, bool italic), BitmapFont?> _fonts = new();
 
     // style is null for the regular face, else names Bold and/or Italic. The file is read here, so
-    // a missing or broken one throws; a relative path is taken from the working directory, else
-    // from the program's folder.
+    // a missing or broken one throws.
     public static void RegisterFont(string family, string path, string? style)
     {
-        if (!Path.IsPathRooted(path) && !File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, path);
         FontInfo info = BmFont.ReadFontInfo(path);
         if (Faces.Count == 0) _firstFamily = family.ToLowerInvariant();
         Faces[(family.ToLowerInvariant(), style?.Contains("Bold", StringComparison.OrdinalIgnoreCase) == true,
@@ -49,9 +46,8 @@ public sealed class KernSmithFontCreator(GraphicsDevice device) : IInMemoryFontC
         {
             BmFontResult result = BmFont.Generate(path, new FontGeneratorOptions
             {
-                // ScriptFontCache's mapping: the size in points at 96 dpi is the em, and the
-                // generator takes the line height.
-                Size = fontSize * 96f / 72f * lineHeightPerEm,
+                // The size in points is the em, and the generator takes the line height.
+                Size = fontSize * lineHeightPerEm,
                 Characters = CharacterSet.UiText,
                 Bold = syntheticBold,
                 Italic = syntheticItalic,
