@@ -30,7 +30,6 @@ public sealed class InGameTests : IDisposable
     private readonly List<Vector2> _wallProbes = [];
     private readonly FlagCache _flags = new();
     private readonly ScriptImageManager _images = new((_, done) => done(null));
-    private readonly GuiManager _gui = new();
     private readonly PlayerManager _players;
     private readonly WeaponRuntime _weapons;
     private readonly NpcClientManager _npcs;
@@ -48,7 +47,7 @@ public sealed class InGameTests : IDisposable
             return _level.RectBlocked((float)x, (float)y, (float)w, (float)h);
         }
         _weapons = new WeaponRuntime(_players, new WeaponRuntime.LocalPlayerAdapter(_players, () => _level.Name),
-            _gui, _images, new Camera(), _sent.Add, () => { }, (layer, x, y) => _level.GetTile(layer, x, y),
+            new GuiManager(), _images, new Camera(), _sent.Add, () => { }, (layer, x, y) => _level.GetTile(layer, x, y),
             OnWall, (x, y) => _level.TileType((float)x, (float)y), (_, _, _) => null!, (_, _, _) => null!,
             _flags.JsonFor, (name, json) => _clientFlags.Add((name, json)), _ => true, () => [], (_, _) => "{}", _sent.Add);
         _npcs = new NpcClientManager(gans, sounds, _weapons, name => name == _level.Name ? Vector2.Zero : null, OnWall);

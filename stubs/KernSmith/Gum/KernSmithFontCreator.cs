@@ -1,6 +1,6 @@
 // Stand-in for KernSmith's font creator for Gum: Gum text asks it for a font by family, size in
-// points and style, and it bakes one with BmFont.Generate on first use. A style the family has no face for is
-// synthesized from its nearest face; an unknown family takes the first one registered.
+// points and style, and it bakes one with BmFont.Generate on first use. A style the family has no
+// face for is synthesized from its nearest face; an unknown family takes the first one registered.
 using KernSmith.Atlas;
 using KernSmith.Font.Models;
 using KernSmith.Output;
