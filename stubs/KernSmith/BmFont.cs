@@ -27,10 +27,11 @@ public static unsafe class BmFont
         using StbTrueType.stbtt_fontinfo font = Load(ttfPath);
         int ascent, descent, lineGap;
         StbTrueType.stbtt_GetFontVMetrics(font, &ascent, &descent, &lineGap);
-        float scale = options.Size * 96f / 72f / (ascent - descent);
+        float sizePx = options.Size * 96f / 72f;
+        float scale = sizePx / (ascent - descent);
         int baseline = (int)MathF.Round(ascent * scale);
         // Synthetic bold widens strokes by about a 24th of the pixel size, synthetic italic slants by 12 degrees.
-        int bolden = options.Bold ? Math.Max(1, (int)MathF.Round(options.Size * 96f / 72f / 24f)) : 0;
+        int bolden = options.Bold ? Math.Max(1, (int)MathF.Round(sizePx / 24f)) : 0;
         float slant = options.Italic ? MathF.Tan(12f * MathF.PI / 180f) : 0f;
 
         var glyphs = new List<Glyph>();
