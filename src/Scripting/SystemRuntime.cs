@@ -90,7 +90,7 @@ public sealed class SystemRuntime : ClientScriptHost
     }
 
     /// The link dropped; scripts whose Weapon is not persistent unload — their
-    /// Weapon's right to run is over along with the connection (galmevan-weapons.md §3.4).
+    /// Weapon's right to run is over along with the connection.
     public void OnLeftLoginServer()
     {
         // This iterates over a snapshot of the pairs for the same reason: UnloadWeapon changes
@@ -155,7 +155,7 @@ public sealed class SystemRuntime : ClientScriptHost
         };
 
     /// <summary>
-    /// The Login Server's view of platform state (galmevan-weapons.md §3.5): the server list
+    /// The Login Server's view of platform state: the server list
     /// (<c>servers</c>), the session (<c>session</c>), and the friends list and direct
     /// messages (<c>friends</c>, <c>openPM</c>). List answers arrive as promises, and every
     /// other effect is a Dispatcher action on the next script tick.
@@ -304,8 +304,7 @@ public sealed class SystemRuntime : ClientScriptHost
         new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     /// <summary>
-    /// The session's state, handed to the system scripts as a frozen global
-    /// (galmevan-weapons.md §3.5, §4).
+    /// The session's state, handed to the system scripts as a frozen global.
     /// </summary>
     public sealed class SessionView
     {
@@ -327,7 +326,7 @@ public sealed class SystemRuntime : ClientScriptHost
     }
 
     /// <summary>
-    /// The friends list (galmevan-weapons.md §4, §4.4). A host object, so
+    /// The friends list. A host object, so
     /// sync: <c>version</c> bumps on every list change.
     /// </summary>
     public sealed class SocialView
