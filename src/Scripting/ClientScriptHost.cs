@@ -199,7 +199,7 @@ public abstract class ClientScriptHost : ScriptHost
             var colors = local.Colors;
             // At most five slots are read, and a slot that is null or fails to parse keeps its
             // current color; SetColors is still called once with the merged set.
-            for (var i = 0; i < 5 && i < args.Length; i++)
+            for (var i = 0; i < PlayerColors.SlotCount && i < args.Length; i++)
             {
                 if (args[i].ValueKind == JsonValueKind.String &&
                     PlayerColors.TryParseColor(args[i].GetString(), out var rgb))

@@ -8,7 +8,7 @@ using GShared.Networking.Packets;
 namespace GClient.Scripting;
 
 /// <summary>
-/// The hash-addressed local store for compiled Weapon scripts (galmevan-weapons.md §3.3): one
+/// The hash-addressed local store for compiled Weapon scripts: one
 /// entry per Weapon name, checked against the granted content hash, so joining a server whose
 /// grant set is unchanged skips the compile round-trip. Kept under the content root's
 /// scripts/weapons/.
@@ -64,13 +64,11 @@ public sealed class WeaponCache
                 || !((ReadOnlySpan<byte>)f).Slice(5, HashSize).SequenceEqual(expectedHash))
                 return false;
 
-            var nonce = f.AsSpan(37, 12);
-            var tag = f.AsSpan(49, 16);
+            var nonce = f.AsSpan(37, NonceSize);
+            var tag = f.AsSpan(49, TagSize);
             var ciphertext = f.AsSpan(HeaderSize);
             var plain = new byte[ciphertext.Length];
-            // The tag length 16 here must equal TagSize used by Write, or every read fails
-            // authentication.
-            using var gcm = new AesGcm(_key, 16);
+            using var gcm = new AesGcm(_key, TagSize);
             gcm.Decrypt(nonce, ciphertext, tag, plain);
             // The decrypted bytes are hashed again, so a valid entry stored under the wrong header
             // hash is still refused.
@@ -126,7 +124,7 @@ public sealed class WeaponCache
     /// Every cached Weapon name — the view of what the local cache holds.
     public IEnumerable<string> CachedNames()
     {
-        foreach (string file in Directory.GetFiles(_root, "*.gw"))
+        foreach (string file in Directory.GetFiles(_root, "*" + Extension))
             yield return Path.GetFileNameWithoutExtension(file);
     }
 

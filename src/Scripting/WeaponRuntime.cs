@@ -1565,7 +1565,7 @@ public sealed class WeaponRuntime : ClientScriptHost
             string? payload;
             if (result.Ok)
             {
-                // Fetched records go through the same op path as deltas, with kind 0 (set), before
+                // Fetched records go through the same op path as deltas, with kind Put (set), before
                 // the promise settles. This lets the awaiting fetch read them from the mirror.
                 if (result.Records.Count > 0)
                 {
@@ -1576,7 +1576,7 @@ public sealed class WeaponRuntime : ClientScriptHost
                         foreach ((string key, string json) in result.Records)
                         {
                             opsWriter.WriteStartObject();
-                            opsWriter.WriteNumber("kind", 0);
+                            opsWriter.WriteNumber("kind", (int)CollectionOpKind.Put);
                             opsWriter.WriteString("key", key);
                             opsWriter.WritePropertyName("json");
                             opsWriter.WriteRawValue(json);
