@@ -247,7 +247,7 @@ public abstract class ClientScriptHost : ScriptHost
         ");
 
         Engine.AddHostObject("__playerHost", new PlayerView(_localPlayer));
-        Engine.AddHostObject("__hasweapon", (Func<string, bool>)(name => hasWeapon(name)));
+        Engine.AddHostObject("__hasweapon", hasWeapon);
         // findweapon() returns a handle to a loaded script whose trigger() runs with
         // __currentWeapon cleared for the duration of the call.
         Engine.Execute(@"

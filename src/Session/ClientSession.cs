@@ -320,7 +320,7 @@ public sealed class ClientSession
         _ctx.Scenes.Switch(new ConnectingScene(_ctx, status));
         // An empty pin list is passed as null, so the first connection is accepted and its
         // fingerprint pinned once login succeeds.
-        var pins = _settings.LoginServerKeys.Count > 0 ? (IReadOnlyCollection<string>)_settings.LoginServerKeys : null;
+        var pins = _settings.LoginServerKeys.Count > 0 ? _settings.LoginServerKeys : null;
         StartConnect(attempt, _settings.LoginServerHost, _settings.LoginServerPort, pins);
     }
 
