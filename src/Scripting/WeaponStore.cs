@@ -83,23 +83,23 @@ public sealed class WeaponStore
         // The list replaces all grants, so a weapon missing from it stops being granted even if
         // nothing else is called.
         _granted.Clear();
-        var sources = new Dictionary<string, WeaponFlags>(StringComparer.OrdinalIgnoreCase);
+        var listedFlags = new Dictionary<string, WeaponFlags>(StringComparer.OrdinalIgnoreCase);
         // Flags are filtered once here so the prune, the event and Reconcile all see the same
         // values.
-        foreach (var (name, _, flags) in list.Weapons) sources[name] = Effective(name, flags);
+        foreach (var (name, _, flags) in list.Weapons) listedFlags[name] = Effective(name, flags);
 
         foreach (var cached in _cache.CachedNames())
         {
-            if (sources.ContainsKey(cached)) continue;
+            if (listedFlags.ContainsKey(cached)) continue;
             Console.WriteLine("[weapon] '" + cached + "' no longer exists on the server; deleting cached copy.");
             _cache.Delete(cached);
         }
 
         // Raised after stale copies are deleted but before any WeaponReady, so subscribers can
         // reset first.
-        WeaponListApplied?.Invoke(sources);
+        WeaponListApplied?.Invoke(listedFlags);
 
-        foreach (var (name, hash, _) in list.Weapons) Reconcile(name, hash, sources[name]);
+        foreach (var (name, hash, _) in list.Weapons) Reconcile(name, hash, listedFlags[name]);
     }
 
     private void Reconcile(string name, byte[] hash, WeaponFlags flags)
