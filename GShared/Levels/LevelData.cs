@@ -67,7 +67,7 @@ public sealed class LevelData
     }
 
     /// <summary>Whether this data was encoded as the level of that name (case-insensitive).</summary>
-    public bool BytecodeIs(string levelName) => string.Equals(Name, levelName, StringComparison.OrdinalIgnoreCase);
+    public bool NameIs(string levelName) => string.Equals(Name, levelName, StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>A rectangle of a level, in tiles, that takes a player to (TargetX, TargetY) of Target.</summary>

@@ -478,7 +478,7 @@ public sealed class GameScene : Scene
         HandleChatKeys();
 
         // Script keyboard input and movement are off while a text field has focus.
-        bool movementOpenEnd = Ctx.Gui.TextInputFocused;
+        bool chatOpenEnd = Ctx.Gui.TextInputFocused;
 
         if (_weapons is not null)
         {
@@ -490,12 +490,12 @@ public sealed class GameScene : Scene
             _weapons.DispatchGuiEvents();
             // An empty KeyboardState is passed when the game is not active or a text field has
             // focus, so the scripts see no keys held.
-            _weapons.SetInput(Ctx.Game.IsActive && !movementOpenEnd ? Keyboard.GetState() : default);
+            _weapons.SetInput(Ctx.Game.IsActive && !chatOpenEnd ? Keyboard.GetState() : default);
             _weapons.SetMouseInput(Ctx.Game.IsActive ? Mouse.GetState() : default);
             _weapons.Tick(dt);
             // onKeyPressed before onUpdate.
             DispatchKeyPressed(
-                Ctx.Game.IsActive && !movementOpenEnd && !chatOpenStart);
+                Ctx.Game.IsActive && !chatOpenEnd && !chatOpenStart);
             _weapons.TriggerEvent("onUpdate", (double)dt);
             _weapons.TriggerGroupEvent("npc", "onUpdate", (double)dt);
         }
@@ -507,7 +507,7 @@ public sealed class GameScene : Scene
             _pendingChats.Clear();
         }
 
-        _players!.Update(gameTime, Ctx.Game.IsActive && !movementOpenEnd);
+        _players!.Update(gameTime, Ctx.Game.IsActive && !chatOpenEnd);
         UpdateGmapWindow();
         _npcs!.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
         _projectiles!.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
@@ -620,7 +620,7 @@ public sealed class GameScene : Scene
     /// <summary>Translates a MonoGame key to the script key name: D0-D9 become
     /// "0"-"9", every other key uses its enum name.</summary>
     private static string ScriptKeyName(Keys k) =>
-        (int)k is >= 48 and <= 57 ? ((char)('0' + ((int)k - 48))).ToString() : k.ToString();
+        k is >= Keys.D0 and <= Keys.D9 ? ((char)('0' + (k - Keys.D0))).ToString() : k.ToString();
 
     private KeyboardState _previousKeys;
     private KeyboardState _previousScriptKeys;
@@ -752,7 +752,7 @@ public sealed class GameScene : Scene
     {
         double type = TileType(x, y);
         // Off-board counts: light must not bleed past the level's edge.
-        return type < 0 || type == 22;      // SOLID, the only light blocker
+        return type < 0 || type == LevelData.Solid;      // the only light blocker
     }
 
     /// <summary>A gmap-global position to the member level and local position it
@@ -858,7 +858,7 @@ public sealed class GameScene : Scene
                 if (spawn is { } at) _players.SetLocalPosition(at.X, at.Y);
                 // A level that reports a PartOf name announces itself by that name rather than its
                 // own file name. Otherwise the requested name is sent.
-                string reported = _level.Data.BytecodeIs(levelName)
+                string reported = _level.Data.NameIs(levelName)
                     && _level.Data.PartOf.Length > 0
                     ? _level.Data.PartOf : levelName;
                 Ctx.Network.Send(new PlayerEnterLevelPacket
@@ -1059,9 +1059,9 @@ public sealed class GameScene : Scene
                                string memberName, LevelData data)
     {
         var level = new Level(data);
-        if (ctx.TilesetPath is { } have)
+        if (ctx.TilesetPath is { } tilesetPath)
         {
-            if (!level.LoadTileset(have))
+            if (!level.LoadTileset(tilesetPath))
                 Console.WriteLine($"[gmap] Tileset '{ctx.TilesetName}' unusable for member '{memberName}'.");
         }
         else Ctx.Network.Assets.Request(ctx.TilesetName, AssetCategory.LevelImage, path =>

@@ -41,7 +41,7 @@ public class LevelsTests
         Assert.Equal((8, 6, 2), (level!.Width, level.Height, level.Layers.Count));
         Assert.Equal(5, level.GetTile(1, 2, 2));
         Assert.Equal(-1, level.GetTile(1, 3, 2));
-        Assert.True(level.BytecodeIs("start.LVL") && level.PartOf == "world.gmap");
+        Assert.True(level.NameIs("start.LVL") && level.PartOf == "world.gmap");
         Assert.True(level.Links[0].Contains(7.9f, 0.5f));
         Assert.False(level.Links[0].Contains(8f, 0.5f));
         Assert.Equal(("north.lvl", 3.5f, 60f), (level.Links[0].Target, level.Links[0].TargetX, level.Links[0].TargetY));
