@@ -88,18 +88,16 @@ public class Player : ICharacterOwner
 
     /// <summary>Positions the overlays for the current camera this frame.</summary>
     public void PositionOverlays(Vector2 cameraOffsetPx)
-        => _chatBubble.UpdateScreenPosition(Position, 2, cameraOffsetPx);
+        => _chatBubble.UpdateScreenPosition(Position, SizeTiles, cameraOffsetPx);
 
     /// <summary>Draws the name tag over the body (call after the body pass).</summary>
     public void DrawNameTag(SpriteBatch spriteBatch)
-        => _nameTag.Draw(spriteBatch, Position, 2);
+        => _nameTag.Draw(spriteBatch, Position, SizeTiles);
 
     /// <summary>Ages overlays + advances the animation one frame.</summary>
     public void Update(float deltaSeconds, GanManager gans, SoundManager sounds)
     {
-        // The literal 2 here and in the overlay calls below is the player's size in tiles,
-        // matching SizeTiles.
-        _chatBubble.Update(deltaSeconds, Position, 2);
+        _chatBubble.Update(deltaSeconds, Position, SizeTiles);
         // Only the local tag counts down; the value may dip slightly below zero, which still reads
         // as hidden.
         if (IsLocal && _ownNameTagLeft > 0f)
@@ -137,7 +135,7 @@ public class Player : ICharacterOwner
         const int TileSize = 16;
         int x = (int)(Position.X * TileSize);
         int y = (int)(Position.Y * TileSize);
-        int size = 2 * TileSize; // one 2x2 cell
+        int size = SizeTiles * TileSize; // one 2x2 cell
 
         // Colour is picked by id modulo the 8-entry palette: id 11 gives slot 3 (Gold), and id 0
         // before assignment gives OrangeRed.

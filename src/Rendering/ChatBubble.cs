@@ -77,9 +77,9 @@ public sealed class ChatBubble
             return;
         }
 
-        // The threshold 0.0001 is a squared distance, i.e. movement over 0.01 tiles starts the
+        // The threshold MoveEpsilon² is a squared distance, i.e. movement over 0.01 tiles starts the
         // linger; smaller drift keeps the bubble in place.
-        if (!_lingering && Vector2.DistanceSquared(ownerTilePosition, _anchorTile) > 0.0001f)
+        if (!_lingering && Vector2.DistanceSquared(ownerTilePosition, _anchorTile) > MoveEpsilon * MoveEpsilon)
         {
             // First sign of movement: hold the bubble briefly instead of clearing
             // on the spot.

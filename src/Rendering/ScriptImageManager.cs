@@ -22,8 +22,7 @@ public sealed class ScriptImageManager
     private const int TileSize = 16;
 
     /// <summary>
-    /// Pixels per tile unit for world images, and the reference font size that
-    /// text shadow offsets are measured against.
+    /// The reference font size that text shadow offsets are measured against.
     /// </summary>
     private const float BaseFontSizePx = 16f;
 
@@ -95,7 +94,7 @@ public sealed class ScriptImageManager
         if (_images.TryGetValue((owner, id), out ScriptImage? image))
         {
             // World positions are in tile units. X = 2.5 becomes 40 px at 16 px per unit.
-            posPx = image.Screen ? new Vector2(image.X, image.Y) : new Vector2(image.X * BaseFontSizePx, image.Y * BaseFontSizePx);
+            posPx = image.Screen ? new Vector2(image.X, image.Y) : new Vector2(image.X * TileSize, image.Y * TileSize);
             return true;
         }
         posPx = default;
@@ -129,7 +128,7 @@ public sealed class ScriptImageManager
             case "font": image.Font = (value.GetString() ?? "").ToLowerInvariant(); break;
             // This range matches the font cache's 1 to 256 px. Zoom is still applied on top at
             // draw time and clamped again there.
-            case "fontsize": image.FontSize = Math.Clamp((float)value.GetDouble(), 1f, 256f); break;
+            case "fontsize": image.FontSize = Math.Clamp((float)value.GetDouble(), 1f, ScriptFontCache.MaxSizePx); break;
             case "textshadow": image.TextShadow = value.GetBoolean(); break;
             case "shadowoffset": image.ShadowOffset = ParseOffset(value.GetString() ?? ""); break;
             case "shadowcolor": image.ShadowColor = ParseTint(value.GetString() ?? ""); break;
@@ -294,8 +293,8 @@ public sealed class ScriptImageManager
         // Invisible and fully transparent images are skipped before any font lookup or texture
         // work.
         if (!image.Visible || image.Alpha <= 0f) return;
-        float x = image.Screen ? image.X : image.X * BaseFontSizePx;
-        float y = image.Screen ? image.Y : image.Y * BaseFontSizePx;
+        float x = image.Screen ? image.X : image.X * TileSize;
+        float y = image.Screen ? image.Y : image.Y * TileSize;
         // The tint colour is multiplied by alpha, which gives premultiplied colour for the default
         // blend state.
         var tint = new Color(image.Red, image.Green, image.Blue) * image.Alpha;
@@ -343,7 +342,7 @@ public sealed class ScriptImageManager
             _pixel ??= CreatePixel(spriteBatch.GraphicsDevice);
             // With no width or height set, the rectangle is one tile, 16x16 px before zoom, for
             // screen images as well.
-            float width = image.Width >= 0f ? image.Width : BaseFontSizePx, height = image.Height >= 0f ? image.Height : BaseFontSizePx;
+            float width = image.Width >= 0f ? image.Width : TileSize, height = image.Height >= 0f ? image.Height : TileSize;
             spriteBatch.Draw(_pixel, new Rectangle((int)x, (int)y, (int)(width * image.Zoom), (int)(height * image.Zoom)), tint);
             return;
         }
@@ -366,13 +365,13 @@ public sealed class ScriptImageManager
     /// <summary>
     /// Fills a polygon anchored at (<paramref name="anchorX"/>,
     /// <paramref name="anchorY"/>) px: one polygon unit is
-    /// <c>zoom * BaseFontSizePx</c> px (<c>zoom</c> px for a screen image).
+    /// <c>zoom * TileSize</c> px (<c>zoom</c> px for a screen image).
     /// Scanline fill, crisp on the pixel grid, not smoothed.
     /// </summary>
     private void DrawPolygon(SpriteBatch spriteBatch, ScriptImage image, float anchorX, float anchorY, Color color, Rectangle clip)
     {
         // Screen images are drawn 1:1, no tile scaling at all.
-        float px = image.Zoom * (image.Screen ? 1f : BaseFontSizePx);
+        float px = image.Zoom * (image.Screen ? 1f : TileSize);
         // Starting from the extreme values means the first vertex always sets both bounds.
         // Polygons always have at least 3 vertices.
         float minY = float.MaxValue, maxY = float.MinValue;
