@@ -114,7 +114,7 @@ public sealed class LevelStore
                 {
                     byte[] raw = LevelCodec.Decompress(gmap.DeflatedData, checked((int)gmap.RawSize));
                     info = new GmapInfo(GmapCodec.Decode(raw), gmap.TilesetName,
-                        (int)gmap.WindowRadius, gmap.SegWidth, gmap.SegHeight);
+                        gmap.WindowRadius, gmap.SegWidth, gmap.SegHeight);
                 }
                 catch (Exception ex) when (ex is InvalidDataException or OverflowException)
                 {

@@ -138,11 +138,9 @@ public sealed class NpcEntity : ICharacterOwner
             var tex = gans.GetTexture(Image, AssetCategory.Image);
             if (tex is not null)
             {
-                var width = tex.Width;
-                var height = tex.Height;
                 // The image bounds are in pixels with a zero origin; for example a 32x48 texture
                 // gives w=32, h=48.
-                x = 0; y = 0; w = width; h = height;
+                x = 0; y = 0; w = tex.Width; h = tex.Height;
                 return true;
             }
         }

@@ -168,8 +168,8 @@ public sealed class ParticleEmitterManager
         _removeKeys.Clear();
         foreach ((string emitterOwner, int id) in _emitters.Keys)
             if (emitterOwner == owner) _removeKeys.Add((emitterOwner, id));
-        foreach (var (emitterOwner, id) in _removeKeys)
-            RemoveEmitter((emitterOwner, id));
+        foreach (var key in _removeKeys)
+            RemoveEmitter(key);
     }
 
     /// <summary>Game reload / main-program reset.</summary>
@@ -195,7 +195,7 @@ public sealed class ParticleEmitterManager
             // while it is being enumerated.
             if (e.Stopped && LiveCountOf(e) == 0) _removeKeys.Add((owner, id));  // stop(continueafterdestroy): fade-out just finished → auto-clean
         }
-        foreach (var (owner, id) in _removeKeys) RemoveEmitter((owner, id));
+        foreach (var key in _removeKeys) RemoveEmitter(key);
     }
 
     private void UpdateEmitter(string owner, int id, TParticleEmitter e, float dt, Rectangle viewRect)
@@ -439,10 +439,10 @@ public sealed class ParticleEmitterManager
                     if (rate && e.Age > m.RangeMax) continue;  // held past rangeTo
                     if (m.Scope == ModScope.Emit)
                     {
-                        ParticleTemplate t2 = e.Template;
+                        ParticleTemplate template = e.Template;
                         // Emit-scope changes only the template, so they reach particles spawned
                         // later and leave particles already alive unchanged.
-                        SetVar(t2, ent.Var, rate ? GetVar(t2, ent.Var) + v * dt : v);
+                        SetVar(template, ent.Var, rate ? GetVar(template, ent.Var) + v * dt : v);
                     }
                     else
                     {
