@@ -3,7 +3,7 @@ using Gum.Forms.Controls;
 using Gum.GueDeriving;
 using Gum.Wireframe;
 using RenderingLibrary;
-using GeuColor = Microsoft.Xna.Framework.Color;
+using XnaColor = Microsoft.Xna.Framework.Color;
 
 namespace GClient.UI;
 
@@ -55,7 +55,7 @@ public sealed class LoginScreen
         var background = new RectangleRuntime(invisible: true)
         {
             IsFilled = true,
-            FillColor = new GeuColor(24, 28, 38)
+            FillColor = new XnaColor(24, 28, 38)
         };
         background.Dock(Dock.Fill);
         _root.AddChild(background);
@@ -78,14 +78,14 @@ public sealed class LoginScreen
         _status = new Label { Width = ColumnWidth };
         if (_status.TextComponent is TextRuntime statusText)
         {
-            statusText.Color = new GeuColor(235, 120, 110);
+            statusText.Color = new XnaColor(235, 120, 110);
         }
         // The update banner rows keep fixed Y values of 40 and 100, above the form rows that
         // Relayout starts at 180.
         _updateLabel = new Label { Width = ColumnWidth, Y = 40f, IsVisible = false };
         if (_updateLabel.TextComponent is TextRuntime updateText)
         {
-            updateText.Color = new GeuColor(240, 200, 110);
+            updateText.Color = new XnaColor(240, 200, 110);
         }
 
         _updateButton = new Button { Width = ColumnWidth, Y = 100f, Text = "Update now", IsVisible = false };

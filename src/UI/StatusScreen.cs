@@ -3,7 +3,7 @@ using Gum.Forms.Controls;
 using Gum.GueDeriving;
 using Gum.Wireframe;
 using RenderingLibrary;
-using GeuColor = Microsoft.Xna.Framework.Color;
+using XnaColor = Microsoft.Xna.Framework.Color;
 
 namespace GClient.UI;
 
@@ -33,7 +33,7 @@ public sealed class StatusScreen
         var background = new RectangleRuntime(invisible: true)
         {
             IsFilled = true,
-            FillColor = new GeuColor(24, 28, 38, 230)
+            FillColor = new XnaColor(24, 28, 38, 230)
         };
         background.Dock(Dock.Fill);
         _root.AddChild(background);
