@@ -83,10 +83,10 @@ internal sealed class ModEntry
 internal sealed class ParticleTemplate
 {
     // Spawn position offset and initial dynamics (setmove rx/ry + setrot/speed/spin).
-    public float X, Y;               // offset from the emitter origin, px
+    public float X, Y;               // offset from the emitter origin, tiles
     public float MoveX, MoveY;
     public float Angle;              // radians
-    public float Speed;              // px/s
+    public float Speed;              // tiles/s
     public float Spin;               // rad/s
     public float Rotation;           // radians
     public float Lifetime = 1f;      // seconds
@@ -107,7 +107,7 @@ internal sealed class Particle
     public float Age;
     public float Lifetime;
     public float Angle;              // radians
-    public float Speed;              // px/s
+    public float Speed;              // tiles/s
     public float MoveX, MoveY;       // extra per-second move
     public float Rotation, Spin;     // radians, radians/s
     public float Zoom, StretchX, StretchY;

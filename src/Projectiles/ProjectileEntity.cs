@@ -28,7 +28,7 @@ public sealed class ProjectileEntity : ICharacterOwner
     /// <summary>The flight animation's frame set.</summary>
     public AnimationPlayer Animation { get; } = new();
 
-    /// <summary>The frame-set filter value for flight.</summary>
+    /// <summary>The shot's script data as JSON ("null" when it has none).</summary>
     public string DataJson = "null";
 
     public ProjectileEntity(uint id, float angle)
