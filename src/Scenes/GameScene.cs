@@ -670,7 +670,6 @@ public sealed class GameScene : Scene
         }
         else _level?.Draw(spriteBatch);
         _players!.DrawNameTags(spriteBatch);
-        // NPCs first so players draw over their sprites.
         _images!.DrawUnderPlayer(spriteBatch, view);
         // NPCs are drawn before players, so players appear on top of them.
         _npcs!.Draw(spriteBatch);

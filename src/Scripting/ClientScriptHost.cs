@@ -74,9 +74,8 @@ public abstract class ClientScriptHost : ScriptHost
     /// </summary>
     public override bool UnloadScript(string scriptName)
     {
-        // The base unload runs first, and GUI cleanup runs even if it throws nothing useful; Flush
-        // sits in finally so commands queued by __destroyGuiOwnedBy go out even when cleanup
-        // fails.
+        // The base unload runs first; Flush sits in finally so commands queued by
+        // __destroyGuiOwnedBy go out even when cleanup fails.
         var result = base.UnloadScript(scriptName);
         try
         {

@@ -1761,7 +1761,7 @@ public sealed class WeaponRuntime : ClientScriptHost
 
                 function currentOwner() {
                     // The registration key, matching what UnloadScript sweeps by
-                    // (not __currentScript, the display name — see note above).
+                    // (not __currentScript, which holds the display name).
                     const owner = globalThis.__currentScriptKey ?? globalThis.__currentWeapon;
                     if (typeof owner !== 'string')
                         throw new Error('findimg/hideimg need a script context');

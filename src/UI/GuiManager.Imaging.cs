@@ -128,7 +128,6 @@ public sealed partial class GuiManager
             switch (prop.Name)
             {
                 case "ani":
-                    // Empty falls back to the idle animation.
                     var ani = prop.Value.GetString() ?? "";
                     // An empty animation name plays "idle".
                     actor.Animation.SetAni(ani.Length > 0 ? ani : "idle");

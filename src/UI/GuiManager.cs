@@ -262,7 +262,7 @@ public sealed partial class GuiManager
     {
         // Unknown handles are silently ignored here.
         if (!_controls.TryGetValue(name, out var entry))
-            return; // script used an unknown name; this is a no-op by design
+            return;
         bool bringToFront = false;
         foreach (var property in props.EnumerateObject())
         {
