@@ -24,11 +24,11 @@ public sealed class GmapContext
     /// <summary>Local path of the tileset once it has arrived.</summary>
     public string? TilesetPath { get; set; }
     /// <summary>The cell the window is centered on.</summary>
-    public (int ColC, int RowC) Center { get; set; }
+    public (int Col, int Row) Center { get; set; }
     /// <summary>The installed (drawn) members by cell.</summary>
-    public Dictionary<(int ColC, int RowC), Level> Loaded { get; } = new();
+    public Dictionary<(int Col, int Row), Level> Loaded { get; } = new();
     /// <summary>Cells with a member request in flight.</summary>
-    public HashSet<(int ColC, int RowC)> Pending { get; } = new();
+    public HashSet<(int Col, int Row)> Pending { get; } = new();
 
     /// <summary>Size of the whole map in tiles.</summary>
     public int MaxX => Map.Width * SegW;
@@ -45,15 +45,15 @@ public sealed class GmapContext
     }
 
     /// <summary>The cell a global tile position falls in; not clamped to the map.</summary>
-    public (int ColC, int RowC) CellAt(float x, float y)
+    public (int Col, int Row) CellAt(float x, float y)
         => ((int)MathF.Floor(x / SegW), (int)MathF.Floor(y / SegH));
 
     /// <summary>The map's member cells within the window radius of a center; empty cells have
     /// no member to load and are left out.</summary>
-    public IEnumerable<(int ColC, int RowC)> WindowCells((int ColC, int RowC) center)
+    public IEnumerable<(int Col, int Row)> WindowCells((int Col, int Row) center)
     {
-        for (int row = Math.Max(0, center.RowC - WindowRadius); row <= Math.Min(Map.Height - 1, center.RowC + WindowRadius); row++)
-            for (int col = Math.Max(0, center.ColC - WindowRadius); col <= Math.Min(Map.Width - 1, center.ColC + WindowRadius); col++)
+        for (int row = Math.Max(0, center.Row - WindowRadius); row <= Math.Min(Map.Height - 1, center.Row + WindowRadius); row++)
+            for (int col = Math.Max(0, center.Col - WindowRadius); col <= Math.Min(Map.Width - 1, center.Col + WindowRadius); col++)
                 if (Map.NameAt(col, row).Length > 0)
                     yield return (col, row);
     }

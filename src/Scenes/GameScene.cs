@@ -891,13 +891,13 @@ public sealed class GameScene : Scene
             // the first window check pick the same cell.
             float lx = (spawn?.X ?? _players.Local.Position.X) + 1f;
             float ly = (spawn?.Y ?? _players.Local.Position.Y) + 1f;
-            (int ColC, int RowC) center = ctx.CellAt(lx, ly);
+            (int Col, int Row) center = ctx.CellAt(lx, ly);
             // The spawn may lie outside the map, so the center is clamped to a real cell before
             // the window is built around it.
-            center = (Math.Clamp(center.ColC, 0, ctx.Map.Width - 1),
-                      Math.Clamp(center.RowC, 0, ctx.Map.Height - 1));
+            center = (Math.Clamp(center.Col, 0, ctx.Map.Width - 1),
+                      Math.Clamp(center.Row, 0, ctx.Map.Height - 1));
 
-            var cells = new List<(int ColC, int RowC)>(ctx.WindowCells(center));
+            var cells = new List<(int Col, int Row)>(ctx.WindowCells(center));
             // One pending answer per window cell plus one for the tileset; the entry finishes only
             // when the count reaches zero. With a window radius of 1 in the middle of the map that
             // is 9 cells, so 10. A cell near the map edge may have fewer window cells.
@@ -915,7 +915,7 @@ public sealed class GameScene : Scene
                           ctx.TilesetPath = path; arrived(); });
             foreach (var cell in cells)
             {
-                string memberName = ctx.Map.NameAt(cell.ColC, cell.RowC);
+                string memberName = ctx.Map.NameAt(cell.Col, cell.Row);
                 Ctx.Network.Levels.Request(memberName, (data, _) =>
                 {
                     if (data is null)
@@ -933,7 +933,7 @@ public sealed class GameScene : Scene
     /// <summary>Installs a loaded gmap: the cached window members, the entry
     /// announce, the initial player placement and the remaining cell
     /// requests.</summary>
-    private void FinishGmapEntry(GmapContext ctx, (int ColC, int RowC) center,
+    private void FinishGmapEntry(GmapContext ctx, (int Col, int Row) center,
                                   Vector2? spawn)
     {
         Console.WriteLine($"[gmap] Entered '{ctx.Name}': {ctx.Map.Width}x{ctx.Map.Height} "
@@ -949,9 +949,9 @@ public sealed class GameScene : Scene
         ctx.Center = center;
         // Members whose requests succeeded are installed from the cache. Failed or mismatched
         // cells are requested again below.
-        foreach ((int ColC, int RowC) cell in ctx.WindowCells(center))
-            if (ctx.TryGetCached(ctx.Map.NameAt(cell.ColC, cell.RowC), out var data))
-                InstallMember(ctx, cell, ctx.Map.NameAt(cell.ColC, cell.RowC), data);
+        foreach ((int Col, int Row) cell in ctx.WindowCells(center))
+            if (ctx.TryGetCached(ctx.Map.NameAt(cell.Col, cell.Row), out var data))
+                InstallMember(ctx, cell, ctx.Map.NameAt(cell.Col, cell.Row), data);
         _currentLevelName = ctx.Name;
         _players.SetGmap(ctx);
         _players.OnLevelEntered();
@@ -964,21 +964,21 @@ public sealed class GameScene : Scene
             Y = _players.Local.Position.Y,
         });
         // Fetch every window cell that didn't make it into the cache.
-        foreach ((int ColC, int RowC) cell in ctx.WindowCells(center))
+        foreach ((int Col, int Row) cell in ctx.WindowCells(center))
             if (!ctx.Loaded.ContainsKey(cell))
-                RequestMemberCell(cell, ctx.Map.NameAt(cell.ColC, cell.RowC));
+                RequestMemberCell(cell, ctx.Map.NameAt(cell.Col, cell.Row));
         UpdateGmapWindow();
         // This marks the player as already inside a link. Arriving on a link tile then sends no
         // touch until the player steps off and back on.
         _inLink = true;     // no link touch for the spot the player arrives on
     }
 
-    private static int Chebyshev((int ColC, int RowC) a, (int ColC, int RowC) b) =>
-        Math.Max(Math.Abs(a.ColC - b.ColC), Math.Abs(a.RowC - b.RowC));
+    private static int Chebyshev((int Col, int Row) a, (int Col, int Row) b) =>
+        Math.Max(Math.Abs(a.Col - b.Col), Math.Abs(a.Row - b.Row));
 
     /// <summary>Whether a cell sits inside the window around the gmap's
     /// center.</summary>
-    private static bool InWindow(GmapContext gmap, (int ColC, int RowC) cell) =>
+    private static bool InWindow(GmapContext gmap, (int Col, int Row) cell) =>
         Chebyshev(cell, gmap.Center) <= gmap.WindowRadius;
 
     /// <summary>Scrolls the window when the local player's segment leaves the
@@ -989,9 +989,9 @@ public sealed class GameScene : Scene
         var gmap = _gmap;
         if (gmap is null) return;
         var tile = _players!.Local.Position;
-        (int ColC, int RowC) cell = gmap.CellAt(tile.X + 1f, tile.Y + 1f);
-        cell = (Math.Clamp(cell.ColC, 0, gmap.Map.Width - 1),
-                Math.Clamp(cell.RowC, 0, gmap.Map.Height - 1));
+        (int Col, int Row) cell = gmap.CellAt(tile.X + 1f, tile.Y + 1f);
+        cell = (Math.Clamp(cell.Col, 0, gmap.Map.Width - 1),
+                Math.Clamp(cell.Row, 0, gmap.Map.Height - 1));
         // Work is done only when the player's cell changes. The cell is clamped to the map first,
         // so walking past the map's edge keeps the edge cell as the center.
         if (cell == gmap.Center) return;            // still inside the loaded center
@@ -999,7 +999,7 @@ public sealed class GameScene : Scene
 
         // Keys are gathered first and removed afterwards, because removing entries from Loaded
         // while enumerating it would throw.
-        var drop = new List<(int ColC, int RowC)>();
+        var drop = new List<(int Col, int Row)>();
         foreach (var key in gmap.Loaded.Keys)
             if (!InWindow(gmap, key)) drop.Add(key);
         foreach (var key in drop)
@@ -1007,17 +1007,17 @@ public sealed class GameScene : Scene
             gmap.Loaded.Remove(key);
             // Each dropped member's NPCs are told that their level was left, keeping them in step
             // with what is drawn.
-            _npcs!.OnMemberLevelLeft(gmap.Map.NameAt(key.ColC, key.RowC));
+            _npcs!.OnMemberLevelLeft(gmap.Map.NameAt(key.Col, key.Row));
         }
-        foreach ((int ColC, int RowC) entered in gmap.WindowCells(cell))
+        foreach ((int Col, int Row) entered in gmap.WindowCells(cell))
             if (!gmap.Loaded.ContainsKey(entered))
-                RequestMemberCell(entered, gmap.Map.NameAt(entered.ColC, entered.RowC));
+                RequestMemberCell(entered, gmap.Map.NameAt(entered.Col, entered.Row));
     }
 
     /// <summary>Fetches one member cell, de-duplicated against in-flight
     /// requests; arrivals the window has scrolled past are cached but not
     /// installed.</summary>
-    private void RequestMemberCell((int ColC, int RowC) cell, string memberName)
+    private void RequestMemberCell((int Col, int Row) cell, string memberName)
     {
         var ctx = _gmap;
         // A cell already in flight is not requested twice. Scrolling back and forth would
@@ -1054,7 +1054,7 @@ public sealed class GameScene : Scene
     /// <summary>Makes a decoded member level drawable at its cell with the
     /// window's tileset. A member whose tileset isn't known yet is installed now
     /// and draws once its tileset request lands.</summary>
-    private void InstallMember(GmapContext ctx, (int ColC, int RowC) cell,
+    private void InstallMember(GmapContext ctx, (int Col, int Row) cell,
                                string memberName, LevelData data)
     {
         var level = new Level(data);
